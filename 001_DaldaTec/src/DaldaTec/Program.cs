@@ -1,0 +1,41 @@
+using System;
+using System.Windows.Forms;
+using Ralvovel.Utilities;
+
+namespace Ralvovel.Remoting.Programs {
+	public static class DaldaTec {
+
+		private const string ralvovelFileName = @"Ralvovel.exe";
+		private static string ralvovelPath;
+
+		private static string commandLineString;
+
+
+
+		[STAThread]
+		private static void Main() {
+
+			ralvovelPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Application.ExecutablePath), ralvovelFileName);
+
+
+			commandLineString = Environment.CommandLine[0] == '"' ? Environment.CommandLine.Substring(Application.ExecutablePath.Length + 2) : Environment.CommandLine.Substring(Application.ExecutablePath.Length);
+
+			ApplicationProcess application = new ApplicationProcess();
+			CommandLine commandLineArgs = new CommandLine();
+			if (commandLineArgs.Options.ContainsKey("restart")) {
+				if (application.IsStarted) {
+					application.RemoteControler.Exit();
+				}
+				System.Diagnostics.Process.Start(ralvovelPath, commandLineString);
+			}
+
+			if (application.IsStarted) {
+				application.ExecuteCommandLine(commandLineArgs);
+			} else {
+				System.Diagnostics.Process.Start(ralvovelPath, commandLineString);
+			}
+			
+		}
+
+	}
+}

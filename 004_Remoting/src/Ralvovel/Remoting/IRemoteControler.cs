@@ -1,0 +1,14 @@
+namespace Ralvovel.Remoting
+{
+    public interface IRemoteControler
+    {
+        void ActivateMainForm();
+        void ShowMainForm();
+        void HideMainForm();
+        void DoAction(string action);
+        void OpenFilerWindow(params string[]files);
+        void ChangeDirectory(ChangeDirectoryMode mode, params string[] files);
+        void Exit();
+        void Kill();
+    }
+}
