@@ -12,7 +12,7 @@ using System.ComponentModel;
 using Ralvovel.Forms;
 using Ralvovel.IO;
 using Ralvovel.Utilities;
-using Ralvovel.Resource;
+using static Ralvovel.Resource;
 
 namespace Ralvovel.Controls
 {

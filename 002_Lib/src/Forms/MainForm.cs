@@ -943,7 +943,7 @@ namespace Ralvovel.Forms {
         private static ToolStripMenuItem[] CreateLanguageMenu() {
             List<ToolStripMenuItem> items = new List<ToolStripMenuItem>();
 
-            foreach (string directory in Directory.GetDirectories(Resource.Path.LanguageDirectory)) {
+            foreach (string directory in System.IO.Directory.GetDirectories(Resource.Path.LanguageDirectory)) {
                 string languageName = Path.GetFileName(directory);
 
                 ToolStripMenuItem item = new ToolStripMenuItem(languageName, null, delegate(object sender, EventArgs e) {

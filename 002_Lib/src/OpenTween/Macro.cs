@@ -10,7 +10,7 @@ namespace Ralvovel
     using Ralvovel.IO;
     using Ralvovel.Utilities;
 
-    using Resource;
+    using static Ralvovel.Resource;
 
     public static class RenameMacro
     {

@@ -19,7 +19,6 @@ using Ralvovel.IO;
 using Ralvovel.Forms;
 using Ralvovel.Controls;
 using Ralvovel.Utilities;
-using Ralvovel.Drawing;
 using Ralvovel.Remoting;
 
 namespace Ralvovel {

@@ -102,24 +102,24 @@ namespace Ralvovel {
 						if (Application.MainForm.ActiveFilerForm != null) {
 							Filer filer, inactiveFiler;
 							switch(mode) {
-								case ChangeDirectoryMode.All:
+								case ChangeDirectoryMode.ActiveFollowedByInactive:
 									filer = Application.MainForm.ActiveFiler;
 									inactiveFiler = Application.MainForm.InactiveFiler;
 								break;
-								case ChangeDirectoryMode.All_Inverse:
+								case ChangeDirectoryMode.InactiveFollowedByActive:
 									filer = Application.MainForm.InactiveFiler;
 									inactiveFiler = Application.MainForm.ActiveFiler;
 								break;
-								case ChangeDirectoryMode.Filerform_Normal:
+								case ChangeDirectoryMode.LeftFollowedByRight:
 									filer = Application.MainForm.ActiveFilerForm.LeftFiler;
 									inactiveFiler = Application.MainForm.ActiveFilerForm.RightFiler;
 								break;
-								case ChangeDirectoryMode.Filerform_Inverse:
+								case ChangeDirectoryMode.RightFollowedByLeft:
 									filer = Application.MainForm.ActiveFilerForm.RightFiler;
 									inactiveFiler = Application.MainForm.ActiveFilerForm.LeftFiler;
 								break;
 								default:
-									goto case ChangeDirectoryMode.Filerform_Normal;
+									goto case ChangeDirectoryMode.LeftFollowedByRight;
 							}
 							if (filer != null) {
 								filer.Path = files[0];

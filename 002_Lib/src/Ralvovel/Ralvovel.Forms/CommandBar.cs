@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using Ralvovel.Controls;
 using Ralvovel.Forms;
 using Ralvovel.Remoting;
+using Ralvovel.Utilities;
 using Path = System.IO.Path;
 
 namespace Ralvovel.Controls

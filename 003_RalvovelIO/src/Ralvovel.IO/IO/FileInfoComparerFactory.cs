@@ -13,6 +13,9 @@ namespace Ralvovel.IO
         Or = 2,
         /// <summary>Logical exclusive disjunction.</summary>
         Xor = 3,
+        /// <summary>The names FilerForm uses for Not and Or.</summary>
+        NotOperator = Not,
+        OrOperator = Or,
     }
 
     /// <summary>The type to be compared with the file information.</summary>

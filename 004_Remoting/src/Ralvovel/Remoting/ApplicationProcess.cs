@@ -1,6 +1,9 @@
 using System;
 using System.Collections;
 using System.ComponentModel;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.Serialization.Formatters;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
@@ -28,7 +31,7 @@ namespace Ralvovel.Remoting
         {
             this.id = GetID();
             this.mutex = new Mutex(false, this.id);
-            this.isStarted = !this.mutex.WaitOne(0, false);
+            this.isStarted = !this.mutex.WaitOne(0, false) || IsListened(this.id);
             if (this.isStarted)
             {
                 this.controler = GetRemoteControler();
@@ -42,7 +45,7 @@ namespace Ralvovel.Remoting
                 throw new InvalidOperationException();
             }
             IpcClientChannel channel = new IpcClientChannel();
-            ChannelServices.RegisterChannel(channel, true);
+            ChannelServices.RegisterChannel(channel, IsWindows);
             return (IRemoteControler)Activator.GetObject(typeof(IRemoteControler), "ipc://" + this.id + "/" + RemoteControlerUri);
         }
         public void RegisterRemoteControler<T>() where T : IRemoteControler
@@ -57,12 +60,35 @@ namespace Ralvovel.Remoting
                 properties["authorizedGroup"] = GetCurrentUserName();
                 properties["exclusiveAddressUse"] = true;
                 serverChannel = new IpcServerChannel(properties, provider);
-                ChannelServices.RegisterChannel(serverChannel, true);
+                ChannelServices.RegisterChannel(serverChannel, IsWindows);
                 RemotingConfiguration.RegisterWellKnownServiceType(typeof(T), RemoteControlerUri, WellKnownObjectMode.Singleton);
             }
             else
             {
                 throw new InvalidOperationException();
+            }
+        }
+        // Mono's IPC channels are unix sockets, which are not securable, and its named mutex is private
+        // to the process: a running instance is found by connecting to the socket it listens on.
+        private static readonly bool IsWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+        private static bool IsListened(string portName)
+        {
+            if (IsWindows)
+            {
+                return false;
+            }
+            Type endPoint = Type.GetType("Mono.Unix.UnixEndPoint, Mono.Posix, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
+            using (Socket socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified))
+            {
+                try
+                {
+                    socket.Connect((EndPoint)Activator.CreateInstance(endPoint, Path.Combine(Path.GetTempPath(), portName)));
+                    return true;
+                }
+                catch (SocketException)
+                {
+                    return false;
+                }
             }
         }
         private static string GetCurrentUserName()

@@ -6,11 +6,9 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.IO;
 using Ralvovel.Controls;
-using Ralvovel.Drawing;
 using Ralvovel.Dialogs;
 using Ralvovel.IO;
 using Ralvovel.Utilities;
-using Ralvovel.Win32;
 using Directory = System.IO.Directory;
 using FileInfo = Ralvovel.IO.FileInfo;
 

@@ -585,7 +585,7 @@ namespace Ralvovel.Controls
             int focusedIndex = -1;
             foreach (ColumnHeader column in Columns) {
                 switch (comparer.PrimaryComparisonType) {
-                    case FileInfoComparisonType.Name:
+                    case FileInfoComparisonType.FileName:
                         if (column.Name == FileNameColumnName) {
                             focusedIndex = column.Index;
                         }
@@ -600,17 +600,17 @@ namespace Ralvovel.Controls
                             focusedIndex = column.Index;
                         }
                         break;
-                    case FileInfoComparisonType.CreationTime:
+                    case FileInfoComparisonType.Created:
                         if (column.Name == CreatedColumnName) {
                             focusedIndex = column.Index;
                         }
                         break;
-                    case FileInfoComparisonType.LastTime:
+                    case FileInfoComparisonType.Modified:
                         if (column.Name == ModifiedColumnName) {
                             focusedIndex = column.Index;
                         }
                         break;
-                    case FileInfoComparisonType.Attributes:
+                    case FileInfoComparisonType.Attribute:
                         if (column.Name == AttributeColumnName) {
                             focusedIndex = column.Index;
                         }
@@ -1877,12 +1877,12 @@ namespace Ralvovel.Controls
             var comparer = ((ListViewItemComparer)ListViewItemSorter).Comparer;
             switch (header.Name) {
                 case FileNameColumnName:
-                    if (comparer.PrimaryComparisonType == FileInfoComparisonType.Name) {
+                    if (comparer.PrimaryComparisonType == FileInfoComparisonType.FileName) {
                         comparer.PrimaryOrder = comparer.PrimaryOrder ==
                                                 Order.Ascending ? Order.Descending : Order.Ascending;
                     }
                     else {
-                        comparer.PrimaryComparisonType = FileInfoComparisonType.Name;
+                        comparer.PrimaryComparisonType = FileInfoComparisonType.FileName;
                     }
                     break;
                 case SizeColumnName:
@@ -1904,30 +1904,30 @@ namespace Ralvovel.Controls
                     }
                     break;
                 case ModifiedColumnName:
-                    if (comparer.PrimaryComparisonType == FileInfoComparisonType.LastTime) {
+                    if (comparer.PrimaryComparisonType == FileInfoComparisonType.Modified) {
                         comparer.PrimaryOrder = comparer.PrimaryOrder ==
                                                 Order.Ascending ? Order.Descending : Order.Ascending;
                     }
                     else {
-                        comparer.PrimaryComparisonType = FileInfoComparisonType.LastTime;
+                        comparer.PrimaryComparisonType = FileInfoComparisonType.Modified;
                     }
                     break;
                 case CreatedColumnName:
-                    if (comparer.PrimaryComparisonType == FileInfoComparisonType.CreationTime) {
+                    if (comparer.PrimaryComparisonType == FileInfoComparisonType.Created) {
                         comparer.PrimaryOrder = comparer.PrimaryOrder ==
                                                 Order.Ascending ? Order.Descending : Order.Ascending;
                     }
                     else {
-                        comparer.PrimaryComparisonType = FileInfoComparisonType.CreationTime;
+                        comparer.PrimaryComparisonType = FileInfoComparisonType.Created;
                     }
                     break;
                 case AttributeColumnName:
-                    if (comparer.PrimaryComparisonType == FileInfoComparisonType.Attributes) {
+                    if (comparer.PrimaryComparisonType == FileInfoComparisonType.Attribute) {
                         comparer.PrimaryOrder = comparer.PrimaryOrder ==
                                                 Order.Ascending ? Order.Descending : Order.Ascending;
                     }
                     else {
-                        comparer.PrimaryComparisonType = FileInfoComparisonType.Attributes;
+                        comparer.PrimaryComparisonType = FileInfoComparisonType.Attribute;
                     }
                     break;
             }

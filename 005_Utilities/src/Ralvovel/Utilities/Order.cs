@@ -1,0 +1,9 @@
+namespace Ralvovel.Utilities
+{
+    /// <summary>Sort order.</summary>
+    public enum Order
+    {
+        Ascending,
+        Descending,
+    }
+}

@@ -1,0 +1,18 @@
+using Ralvovel.Utilities;
+using Xunit;
+
+namespace Ralvovel.Tests
+{
+    public class CommandLineTests
+    {
+        [Fact]
+        public void OptionsWithAndWithoutValuesAndFiles()
+        {
+            CommandLine commandLine = new CommandLine("-fopen=pair", "/tmp/a b", "-hide", "-action=echo \"x y\"", "c", "-");
+            Assert.Equal("pair", commandLine.Options["fopen"]);
+            Assert.Equal("", commandLine.Options["hide"]);
+            Assert.Equal("echo \"x y\"", commandLine.Options["action"]);
+            Assert.Equal(new[] { "/tmp/a b", "c", "-" }, commandLine.Files);
+        }
+    }
+}
