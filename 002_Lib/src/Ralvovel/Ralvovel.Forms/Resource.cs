@@ -123,10 +123,7 @@ namespace Ralvovel
 			try
 			{
 				language = Serializer.Load<LocalizedStringTable>(
-					Path.LanguageDirectory
-					+ System.IO.Path.DirectorySeparatorChar
-					+ ApplicationConfig.General.Language
-					+ @"\Language.xml"
+					StringEx.JoinPath(Path.CurrentLanguageDirectory, "Language.xml")
 				);
 			}
 			catch (Exception e)
