@@ -54,7 +54,7 @@ namespace Ralvovel.Controls
 				Checked = true;
 				form.Activate();
 			}
-			base.OnMouseDown(e);
+			base.OnMouseUp(e);
 		}
 
 		void FormActivatedEventListener(object sender, EventArgs e)
