@@ -392,7 +392,7 @@ public class FileInfoComparer : System.Collections.Generic.IComparer<FileInfo>, 
 		switch (src) {
 		case "FileName":
 			return FileInfoComparisonType.FileName;
-		case "tension":
+		case "Extension":
 			return FileInfoComparisonType.Extension;
 		case "Size":
 			return FileInfoComparisonType.Size;

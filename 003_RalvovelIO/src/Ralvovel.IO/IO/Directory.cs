@@ -1,0 +1,126 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Security;
+
+namespace Ralvovel.IO
+{
+    /// <summary>The entries of a folder, watched by a FileSystemWatcher.</summary>
+    public class Directory : FileInfoProvider
+    {
+        private readonly FileSystemWatcher watcher = new FileSystemWatcher();
+        private FileInfo[] infos = new FileInfo[0];
+
+        public Directory(int bufferBytes)
+        {
+            watcher.InternalBufferSize = bufferBytes;
+            watcher.Changed += WatcherEventListener;
+            watcher.Created += WatcherEventListener;
+            watcher.Deleted += WatcherEventListener;
+            // Names are taken from the full paths: with MONO_MANAGED_WATCHER e.Name is a full path.
+            watcher.Renamed += (sender, e) => Renamed?.Invoke(this, new DirectoryFileRenamedEventArgs(
+                System.IO.Path.GetDirectoryName(e.FullPath), System.IO.Path.GetFileName(e.FullPath),
+                System.IO.Path.GetFileName(e.OldFullPath)));
+            watcher.Error += (sender, e) => Error?.Invoke(this, e);
+        }
+
+        public override event FileSystemEventHandler Changed;
+        public override event FileSystemEventHandler Created;
+        public override event FileSystemEventHandler Deleted;
+        public override event RenamedEventHandler Renamed;
+
+        /// <summary>Raised when the watcher fails, e.g. when its buffer overflows.</summary>
+        public event ErrorEventHandler Error;
+
+        public override bool EnableRaisingEvents
+        {
+            get { return watcher.EnableRaisingEvents; }
+            set { watcher.EnableRaisingEvents = value; }
+        }
+
+        public override string Path
+        {
+            get { return watcher.Path; }
+            set
+            {
+                string path = System.IO.Path.GetFullPath(value);
+                if (!System.IO.Directory.Exists(path))
+                {
+                    throw new DirectoryNotFoundException(path);
+                }
+                try
+                {
+                    System.IO.Directory.EnumerateFileSystemEntries(path).GetEnumerator().MoveNext();
+                }
+                catch (UnauthorizedAccessException e)
+                {
+                    throw new SecurityException(e.Message, e);
+                }
+                watcher.EnableRaisingEvents = false;
+                watcher.Path = path;
+            }
+        }
+
+        /// <summary>The size in bytes of the watcher's buffer.</summary>
+        public int WatcherBufferSize
+        {
+            get { return watcher.InternalBufferSize; }
+            set { watcher.InternalBufferSize = value; }
+        }
+
+        public override int Count => infos.Length;
+
+        public override void Refresh(RefreshProgressEventHandler progress)
+        {
+            string[] entries = System.IO.Directory.GetFileSystemEntries(Path);
+            var list = new FileInfo[entries.Length];
+            int reported = -1;
+            for (int i = 0; i < entries.Length; i++)
+            {
+                list[i] = new FileInfo(entries[i]);
+                int percent = (i + 1) * 100 / entries.Length;
+                if (percent != reported)
+                {
+                    reported = percent;
+                    var e = new RefreshProgressEventArgs(percent);
+                    progress(this, e);
+                    if (e.Cancel)
+                    {
+                        return;
+                    }
+                }
+            }
+            infos = list;
+        }
+
+        public override IEnumerator GetEnumerator() => infos.GetEnumerator();
+
+        /// <summary>Whether two folder paths are equal, ignoring trailing separators.</summary>
+        public static bool PathEquals(string path1, string path2)
+        {
+            char[] separators = { System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar };
+            return string.Equals(path1?.TrimEnd(separators), path2?.TrimEnd(separators), StringComparison.Ordinal);
+        }
+
+        /// <summary>Whether a file or a folder exists at the path.</summary>
+        public static bool ExistsFileSystemEntry(string path) => File.Exists(path) || System.IO.Directory.Exists(path);
+
+        private void WatcherEventListener(object sender, FileSystemEventArgs e)
+        {
+            var args = new DirectoryFileEventArgs(e.ChangeType,
+                System.IO.Path.GetDirectoryName(e.FullPath), System.IO.Path.GetFileName(e.FullPath));
+            var handler = e.ChangeType == WatcherChangeTypes.Created ? Created
+                : e.ChangeType == WatcherChangeTypes.Deleted ? Deleted : Changed;
+            handler?.Invoke(this, args);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                watcher.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+    }
+}
