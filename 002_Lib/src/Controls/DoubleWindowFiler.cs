@@ -25,7 +25,7 @@ namespace Ralvovel.Controls {
 
         private Filer leftFiler;
         private Filer rightFiler;
-        private WhichFiler activatedFiler;
+        private WhichFiler activatedFiler = WhichFiler.Left;
         private System.ComponentModel.IContainer container = new System.ComponentModel.Container();
 
         private bool toggleSplitterDistance;

@@ -1,0 +1,3 @@
+namespace Ralvovel.Forms {
+    public delegate void OpenedFilerFormEventHandler(object sender, OpenedFilerFormEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace Ralvovel
+{
+    public delegate string ReplacementMacroCallback(ReplacementMacroArgs args);
+}
