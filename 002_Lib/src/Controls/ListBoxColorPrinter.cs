@@ -68,7 +68,7 @@ namespace Ralvovel.Controls {
 
         protected override void Dispose(bool disposing) {
 
-            if(!disposed) {
+            if(!disposed && disposing) {
                 if(ListBox.InvokeRequired) {
                     ListBox.BeginInvoke((MethodInvoker)delegate {
                         DetachEvents();

@@ -188,8 +188,7 @@ namespace Ralvovel.Forms {
             topToolStripPanel.Controls.Add(MainMenuStrip);
             container.Add(MainMenuStrip);
 
-            Controls.Add(mdiClient);
-            container.Add(mdiClient);
+            IsMdiContainer = true;
 
             Activated += new EventHandler(ActivatedEventListener);
 
