@@ -67,6 +67,23 @@ namespace Ralvovel.Tests
         }
 
         [Fact]
+        public void ComparerRaisesFoldersThenOrdersByExtensionAndNaturalName()
+        {
+            string[] names = { "b10.txt", "c", "a.md", "b9.txt", "Dir/" };
+            var files = names.Select(name => name.EndsWith("/") ? Make(name.TrimEnd('/')) : Make(name, new string('x', name.Length))).Select(path => new FileInfo(path)).ToList();
+            var comparer = new FileInfoComparer();
+            Assert.Equal(new[] { "Dir", "c", "a.md", "b9.txt", "b10.txt" }, files.OrderBy(f => f, comparer).Select(f => f.Name));
+
+            comparer.PrimaryOrder = Ralvovel.Utilities.Order.Descending;
+            Assert.Equal(new[] { "Dir", "b9.txt", "b10.txt", "a.md", "c" }, files.OrderBy(f => f, comparer).Select(f => f.Name));
+
+            comparer.PrimaryComparisonType = FileInfoComparisonType.Size;
+            comparer.SecondaryOrder = Ralvovel.Utilities.Order.Descending;
+            comparer.RaiseDirectory = false;
+            Assert.Equal(new[] { "b10.txt", "b9.txt", "a.md", "c" }, files.Where(f => f.Name != "Dir").OrderBy(f => f, comparer).Select(f => f.Name));
+        }
+
+        [Fact]
         public void DirectoryListsWatchesAndRejectsBadPaths()
         {
             Make("a.txt", "12345");
