@@ -155,7 +155,8 @@ namespace Ralvovel
                 item1.ReceiveParameter(new string[] { left });
                 result.Add(item1);
 
-                var parameters = middle.Split(':');
+                int depth = 0;
+                var parameters = new string(middle.Select(ch => (depth += ch == '<' ? 1 : ch == '>' ? -1 : 0) == 0 && ch == ':' ? '\0' : ch).ToArray()).Split('\0');
 
                 Type type;
 
@@ -529,7 +530,7 @@ namespace Ralvovel
             {
                 var str = new StringBuilder(base.GetString(info, index));
                 str.Remove(0, Math.Min(str.Length, TrimStartLength));
-                str.Remove(Math.Max(0, str.Length - TrimEndLength), TrimEndLength);
+                str.Remove(Math.Max(0, str.Length - TrimEndLength), Math.Min(str.Length, TrimEndLength));
                 return str.ToString();
             }
         }
@@ -679,9 +680,17 @@ namespace Ralvovel
                 string source = base.GetString(info, idx);
                 string pttn = (Options & ReplaceOptions.RegExp) > 0 ? SearchText : Regex.Escape(SearchText);
                 var opt = (Options & ReplaceOptions.IgnoreCase) > 0 ? RegexOptions.IgnoreCase : RegexOptions.None;
-                Regex rgx = new Regex(pttn, opt);
+                Regex rgx;
+                try
+                {
+                    rgx = new Regex(pttn, opt);
+                }
+                catch (ArgumentException)
+                {
+                    return source;
+                }
                 int cnt = (Options & ReplaceOptions.Global) > 0 ? -1 : 1;
-                return rgx.Replace(source, ReplaceText, cnt);
+                return rgx.Replace(source, (Options & ReplaceOptions.RegExp) > 0 ? ReplaceText : ReplaceText.Replace("$", "$$"), cnt);
             }
         }
 

@@ -222,6 +222,7 @@ namespace Ralvovel.Forms {
                     this.fileListView.BeginUpdate();
                     this.fileListView.Items.RemoveAt(focusedItem.Index);
                     this.fileListView.Items.Insert(index, focusedItem);
+                    ExpandItems();
                     this.fileListView.EndUpdate();
                     focusedItem.Focused = true;
                 }
@@ -236,6 +237,7 @@ namespace Ralvovel.Forms {
                     this.fileListView.BeginUpdate();
                     this.fileListView.Items.RemoveAt(focusedItem.Index);
                     this.fileListView.Items.Insert(index, focusedItem);
+                    ExpandItems();
                     this.fileListView.EndUpdate();
                     focusedItem.Focused = true;
                 }
@@ -246,7 +248,7 @@ namespace Ralvovel.Forms {
             this.fileListView.BeginUpdate();
             ListViewItem focusedItem = this.fileListView.FocusedItem;
             int index = focusedItem != null ? focusedItem.Index : 0;
-            foreach (ListViewItem item in this.fileListView.SelectedItems) {
+            foreach (ListViewItem item in this.fileListView.SelectedItems.Cast<ListViewItem>().ToArray()) {
                 this.fileListView.Items.RemoveAt(item.Index);
             }
             if (this.fileListView.Items.Count > 0) {
@@ -257,7 +259,16 @@ namespace Ralvovel.Forms {
                 item.Focused = true;
                 this.fileListView.EnsureVisible(item);
             }
+            ExpandItems();
             this.fileListView.EndUpdate();
+        }
+
+        private void ExpandItems() {
+            RenameMacro.Expand(this.macroBox.MacroTextBox.Text, GetRenameInfos());
+            foreach (ListViewItem item in this.fileListView.Items) {
+                item.SubItems[0].Text = ((RenameInfo)item.Tag).NewName;
+            }
+            CheckErrors();
         }
 
         private void EditItem() {
@@ -349,7 +360,7 @@ namespace Ralvovel.Forms {
                 if (StringEx.ContainsChar(info.NewName, '/', '\\', ':', '|', '<', '>', '?', '*', '"')) {
                     errors |= RenameErrors.FileNameError;
                 }
-                else if (Ralvovel.IO.Directory.ExistsFileSystemEntry(newPath)) {
+                else if (newPath != info.Path && Ralvovel.IO.Directory.ExistsFileSystemEntry(newPath)) {
                     errors |= RenameErrors.AlreadyExists;
                 }
                 if (!Ralvovel.IO.Directory.ExistsFileSystemEntry(info.Path)) {
@@ -366,6 +377,9 @@ namespace Ralvovel.Forms {
                 item.SubItems[3].Text = GetErrorsString(info.Errors);
                 if (errors != RenameErrors.None) {
                     item.ForeColor = Color.Red;
+                }
+                else {
+                    item.ForeColor = this.fileListView.ForeColor;
                 }
             }
         }
@@ -522,7 +536,7 @@ namespace Ralvovel.Forms {
                 this.macroTextBox.Top = this.Margin.Top * 2;
                 this.macroTextBox.Left = this.Margin.Left;
                 this.macroTextBox.Width = this.ClientSize.Width - this.Margin.Left * 2 - this.Margin.Right - 64;
-                this.macroTextBox.Font = ApplicationConfig.MainForm.TerminalFont.GetFont();
+                this.macroTextBox.Font = ApplicationConfig.MainForm.TerminalFont != null ? ApplicationConfig.MainForm.TerminalFont.GetFont() : new Font(FontFamily.GenericMonospace, DefaultFont.Size, DefaultFont.Style);
                 this.Controls.Add(this.macroTextBox);
 
                 this.macroHelpButton.Text = Resource.Language.Get("HelpButton");
