@@ -249,7 +249,7 @@ namespace Ralvovel.Forms {
             ListViewItem focusedItem = this.fileListView.FocusedItem;
             int index = focusedItem != null ? focusedItem.Index : 0;
             foreach (ListViewItem item in this.fileListView.SelectedItems.Cast<ListViewItem>().ToArray()) {
-                this.fileListView.Items.RemoveAt(item.Index);
+                this.fileListView.Items.Remove(item);
             }
             if (this.fileListView.Items.Count > 0) {
                 if (index >= this.fileListView.Items.Count) {
