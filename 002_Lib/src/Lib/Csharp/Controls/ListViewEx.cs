@@ -126,7 +126,7 @@ namespace Ralvovel.Controls
 			get {
 				int[] order = new int[Columns.Count];
 				foreach (ColumnHeader column in Columns)
-					order[column.DisplayIndex] = column.Index;
+					order[column.DisplayIndex] = Columns.IndexOf(column);
 				return order;
 			}
 		}
