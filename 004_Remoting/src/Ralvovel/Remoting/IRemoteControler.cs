@@ -9,6 +9,7 @@ namespace Ralvovel.Remoting
         void OpenFilerWindow(params string[]files);
         void ChangeDirectory(ChangeDirectoryMode mode, params string[] files);
         void Exit();
+        [System.Runtime.Remoting.Messaging.OneWay] // it ends the process that would answer
         void Kill();
     }
 }
