@@ -27,6 +27,7 @@ namespace Ralvovel.Remoting.Programs {
 					application.RemoteControler.Exit();
 				}
 				System.Diagnostics.Process.Start(ralvovelPath, commandLineString);
+				return;
 			}
 
 			if (application.IsStarted) {
