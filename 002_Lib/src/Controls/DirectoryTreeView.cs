@@ -359,7 +359,8 @@ namespace Ralvovel.Controls {
         }
 
         private void Expand(TreeNode node) {
-            this.expandedCount++;
+            // Mono raises AfterExpand only for a collapsed node with children
+            if(!node.IsExpanded && node.Nodes.Count > 0) this.expandedCount++;
             node.Expand();
         }
 

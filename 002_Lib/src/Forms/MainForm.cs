@@ -1040,7 +1040,8 @@ namespace Ralvovel.Forms {
                             IronPythonHandler.ExecuteFile(ReplacementMacro.Expand(fileName));
                         }
                         catch (Exception e1) {
-                            MessageBox.Show(IronPythonHandler.FormatException(e1));
+                            // Mono: a MessageBox is a form of its own, shown from the UI thread
+                            Instance.Invoke((MethodInvoker)(() => MessageBox.Show(IronPythonHandler.FormatException(e1))));
                         }
                     });
                 }
@@ -1075,7 +1076,7 @@ namespace Ralvovel.Forms {
                             IronPythonHandler.Execute(code);
                         }
                         catch (Exception e1) {
-                            MessageBox.Show(e1.Message);
+                            Instance.Invoke((MethodInvoker)(() => MessageBox.Show(e1.Message)));
                         }
                     });
                 }

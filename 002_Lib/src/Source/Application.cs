@@ -570,11 +570,11 @@ namespace Ralvovel {
 													IronPythonHandler.ExecuteFile(
 															startUpScriptPath);
 												} catch(Exception e) {
-													MessageBox.Show(
+													MainForm.Invoke((MethodInvoker)(() => MessageBox.Show(
 															IronPythonHandler.FormatException(e),
 															Name,
 															MessageBoxButtons.OK,
-															MessageBoxIcon.Error);
+															MessageBoxIcon.Error)));
 												}
 											};
 						}

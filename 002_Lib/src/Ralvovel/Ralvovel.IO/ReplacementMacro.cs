@@ -106,7 +106,7 @@ namespace Ralvovel
                         result.Remove(parenthesisStart, parenthesisEnd - parenthesisStart + 1);
                         result.Insert(parenthesisStart, replacement);
                         // ループ変数修正
-                        i = parenthesisStart + replacement.Length;
+                        i = parenthesisStart + replacement.Length - 1;
                     }
                 }
             }
