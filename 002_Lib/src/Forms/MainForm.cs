@@ -833,6 +833,7 @@ namespace Ralvovel.Forms {
             menuItem.Paint += delegate(object sender1, PaintEventArgs e1) {
                 menuItem.Checked = Instance.Output.Visible;
             };
+            CheckOnOpening(menuItem, () => Instance.Output.Visible);
             return menuItem;
         }
 
@@ -853,6 +854,7 @@ namespace Ralvovel.Forms {
             menuItem.Paint += delegate(object sender1, PaintEventArgs e1) {
                 menuItem.Checked = Instance.WindowBar.Visible;
             };
+            CheckOnOpening(menuItem, () => Instance.WindowBar.Visible);
             return menuItem;
         }
 
@@ -873,6 +875,7 @@ namespace Ralvovel.Forms {
             menuItem.Paint += delegate(object sender1, PaintEventArgs e1) {
                 menuItem.Checked = Instance.StatusBar.Visible;
             };
+            CheckOnOpening(menuItem, () => Instance.StatusBar.Visible);
             return menuItem;
         }
 
@@ -893,6 +896,7 @@ namespace Ralvovel.Forms {
             menuItem.Paint += delegate(object sender1, PaintEventArgs e1) {
                 menuItem.Checked = Instance.MainMenuStrip.Visible;
             };
+            CheckOnOpening(menuItem, () => Instance.MainMenuStrip.Visible);
             return menuItem;
         }
 
@@ -913,7 +917,18 @@ namespace Ralvovel.Forms {
             menuItem.Paint += delegate(object sender1, PaintEventArgs e1) {
                 menuItem.Checked = Instance.CommandBar.Visible;
             };
+            CheckOnOpening(menuItem, () => Instance.CommandBar.Visible);
             return menuItem;
+        }
+
+        // Mono raises no Paint for a menu item: set the check mark when its menu opens
+        private static void CheckOnOpening(ToolStripMenuItem menuItem, Func<bool> isChecked) {
+            menuItem.OwnerChanged += delegate {
+                ToolStripDropDown owner = menuItem.Owner as ToolStripDropDown;
+                if (owner != null) {
+                    owner.Opening += delegate { menuItem.Checked = isChecked(); };
+                }
+            };
         }
 
         private static void ShowLanguageMenu(object sender, ActionEventArgs e) {

@@ -24,6 +24,13 @@ namespace Ralvovel.Controls
 
 		public NewWindowPosition NewWindowPosition { get; set; }
 
+		// Mono: a ToolStrip in a ToolStripPanel keeps its width as buttons come and go
+		protected override void OnLayout(LayoutEventArgs e)
+		{
+			Width = GetPreferredSize(System.Drawing.Size.Empty).Width;
+			base.OnLayout(e);
+		}
+
 		public void Add(WindowBarButton button)
 		{
 			if (NewWindowPosition == NewWindowPosition.First)
