@@ -38,7 +38,8 @@ namespace Ralvovel.Controls
 				switch (e.KeyCode) {
 					case Keys.C:
 					case Keys.Insert:
-					Clipboard.SetText(Sequence.ToStringArray(SelectedItems).Join("\r\n"));
+					if (SelectedItems.Count > 0)
+						Clipboard.SetText(Sequence.ToStringArray(SelectedItems).Join("\r\n"));
 					return;
 				}
 				break;
@@ -200,7 +201,7 @@ namespace Ralvovel.Controls
 		{
 			int count = Items.Count - limitLines;
 			
-			while ((count -=  1) > 0) {
+			while (count-- > 0) {
 				Items.RemoveAt(0);
 			}
 		}
