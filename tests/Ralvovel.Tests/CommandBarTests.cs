@@ -41,6 +41,14 @@ namespace Ralvovel.Tests
             Type("echo ps-line");
             P.WaitFor(() => P.MainForm.CommandBar.Text == "", "the PowerShell line");
             Assert.Contains("ps-line", Output());
+            P.Invoke(() =>
+            {
+                OutputPanel output = P.MainForm.Output;
+                int limit = output.LimitLines;
+                output.LimitLines = 2;
+                Assert.Equal(2, output.Items.Count);
+                output.LimitLines = limit;
+            });
         }
 
         [Fact]
