@@ -58,6 +58,10 @@ namespace Ralvovel.Tests
             Assert.Contains("Action not found: no-such-action", Output());
             Assert.Equal("!no-such-action x", P.Invoke(() => P.MainForm.CommandBar.Text));
 
+            P.DoAction("close-all-windows", "global");
+            Type("!echo cancelled $(Filer:dir)");
+            Assert.DoesNotContain("cancelled", Output());
+
             Type(">1/0");
             Assert.Contains("Attempted to divide by zero.", Output());
             Exception error = Assert.ThrowsAny<Exception>(() => IronPythonHandler.Execute("undefined_name"));

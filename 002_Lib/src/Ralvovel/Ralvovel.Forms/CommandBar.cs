@@ -173,7 +173,11 @@ namespace Ralvovel.Controls
                 parameters = StringEx.ParseCommandLineString(action.Substring(index + 1));
 
                 for (int i = 0; i < parameters.Length; i++)
+                {
                     parameters[i] = ReplacementMacro.Expand(parameters[i]);
+                    if (parameters[i] == null)
+                        return;
+                }
             }
             else
             {
