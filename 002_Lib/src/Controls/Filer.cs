@@ -470,7 +470,7 @@ namespace Ralvovel.Controls
 				if (statusBar.DriveIcon != null)
 					statusBar.DriveIcon.Dispose ();
 
-				statusBar.DriveIcon = Shell.GetIconImage (folderView.Path.Substring (0, 1) + ":\\", IconSize.Small);
+				statusBar.DriveIcon = Shell.GetIconImage (System.IO.Path.GetPathRoot (folderView.Path + System.IO.Path.DirectorySeparatorChar), IconSize.Small);
 			}
 		}
 
@@ -479,7 +479,7 @@ namespace Ralvovel.Controls
 			lock (driveInfoSyncObject) {
 				try {
 					try {
-						string drive = folderView.Path.Substring (0, 1);
+						string drive = System.IO.Path.GetPathRoot (folderView.Path + System.IO.Path.DirectorySeparatorChar);
 						DriveInfo driveInfo = new DriveInfo (drive);
 
 						freeSpace = driveInfo.TotalFreeSpace;

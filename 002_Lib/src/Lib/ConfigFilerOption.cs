@@ -446,7 +446,7 @@ namespace Ralvovel
         };
 
         private Ralvovel.IO.FileInfoComparer defaultSortType = new Ralvovel.IO.FileInfoComparer();
-        private View viewStyle;
+        private View viewStyle = View.Details;
         private bool useLogDiskWhenGoUp = true;
         private bool showAutoRefreshMessage;
         private bool useInplaceEdit = true;

@@ -172,6 +172,8 @@ namespace Ralvovel.IO
 
         private static void Transfer(FileOperationFunc operation, string[] files, string to, FileOperationOptions options, string title, FileOperationCallback callback)
         {
+            // A pane at the root has the path "" (as "C:" on Windows).
+            to = to.Length == 0 ? "/" : to;
             bool toName = files.Length == 1 && !System.IO.Directory.Exists(to);
             Func<string, string> target = file => toName ? to : Path.Combine(to, Path.GetFileName(file));
             var chosen = new List<string>();

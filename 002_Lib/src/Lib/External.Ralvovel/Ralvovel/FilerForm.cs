@@ -116,6 +116,7 @@ namespace Ralvovel.Forms
 			ResumeLayout();
 
 			Show();
+			doubleWindowFiler.LeftFiler.Activate();
 
 			// Maximized フォームがある場合には Normal にしておく
 			if( Application.MainForm.ActiveMdiChild != null && Application.MainForm.ActiveMdiChild.WindowState == FormWindowState.Maximized ) {
@@ -449,7 +450,7 @@ namespace Ralvovel.Forms
 						fiAct.Path = fiAct.NavigationLockPath;
 					}
 					else {
-						fiAct.Path = Path.GetPathRoot( fiAct.Path );
+						fiAct.Path = Path.GetPathRoot( fiAct.Path + Path.DirectorySeparatorChar );
 					}
 				}
 				catch( ArgumentException exc ) {
@@ -466,9 +467,9 @@ namespace Ralvovel.Forms
 			Filer fiAct = Application.MainForm.ActiveFiler;
 			if( fiAct != null ) {
 				string oldPath = fiAct.Path;
-				string newPath = Path.GetDirectoryName( fiAct.Path );
+				string newPath = oldPath == "" ? null : Path.GetDirectoryName( fiAct.Path );
 				if( newPath != null ) {
-					fiAct.Path = newPath + Path.DirectorySeparatorChar + Path.GetFileName( oldPath );
+					fiAct.Path = StringEx.JoinPath( newPath, Path.GetFileName( oldPath ) );
 				}
 				else {
 					// UseLogDiskWhenGoUp が true なら論理ディスクの一覧を表示する。
@@ -742,7 +743,7 @@ namespace Ralvovel.Forms
 						if( ApplicationConfig.General.HideShellDialogs ) {
 							opts |= FileOperationOptions.FOF_SILENT | FileOperationOptions.FOF_NOERRORUI;
 						}
-						FileOperation.RenameAsync( selFile, Path.GetDirectoryName(selFile) + Path.DirectorySeparatorChar + newFileName,
+						FileOperation.RenameAsync( selFile, StringEx.JoinPath( Path.GetDirectoryName(selFile), newFileName ),
 							opts, IntPtr.Zero, Resource.Language.Get("RenameProgressTitle"), Rename_Callback );
 					}
 
@@ -906,6 +907,7 @@ namespace Ralvovel.Forms
 				if( !string.IsNullOrEmpty(logDisk) ) {
 					if( !Directory.Exists(logDisk) ) {
 						MessageBox.Show(Resource.Language.Get("ThisDriveIsNotReady"), Application.Name,  MessageBoxButtons.OK, MessageBoxIcon.Exclamation );
+						return;
 					}
 					fiAct.Path = logDisk;
 				}
@@ -961,7 +963,7 @@ namespace Ralvovel.Forms
 				}
 				else {
 					// 引数に従って設定
-					fic = fiAct.FileInfoComparer;
+					fic = (FileInfoComparer)fiAct.FileInfoComparer.Clone();
 
 					if( e.Parameters.Length > 1 ) {
 						string[] opts = e.Parameters[0].Split(',');
@@ -987,7 +989,7 @@ namespace Ralvovel.Forms
 								fic.SecondaryComparisonType = (FileInfoComparisonType)Enum.Parse( typeof(FileInfoComparisonType), opts[2] );
 							}
 							if( opts.Length > 3 ) {
-								fic.PrimaryOrder = (Order)Enum.Parse( typeof(Order), opts[3] );
+								fic.SecondaryOrder = (Order)Enum.Parse( typeof(Order), opts[3] );
 							}
 						}
 						catch( ArgumentException exc ) {
@@ -1001,7 +1003,7 @@ namespace Ralvovel.Forms
 						ApplicationConfig.FilerOption.DefaultSortType = fic;
 						ApplicationConfig.FilerOption.Grouping = grouping;
 						foreach( FilerForm ff in Application.MainForm.FilerForms ) {
-							ff.LeftFiler.FileInfoComparer = ff.RightFiler.FileInfoComparer = fic;
+							ff.LeftFiler.FileInfoComparer = ff.RightFiler.FileInfoComparer = (FileInfoComparer)fic.Clone();
 							ff.LeftFiler.Grouping = ff.RightFiler.Grouping = grouping;
 						}
 					}
@@ -1056,7 +1058,7 @@ namespace Ralvovel.Forms
 								fics[i].SecondaryComparisonType = (FileInfoComparisonType)Enum.Parse( typeof(FileInfoComparisonType), opts[2] );
 							}
 							if( opts.Length > 3 ) {
-								fics[i].PrimaryOrder = (Order)Enum.Parse( typeof(Order), opts[3] );
+								fics[i].SecondaryOrder = (Order)Enum.Parse( typeof(Order), opts[3] );
 							}
 						}
 						catch( ArgumentException exc ) {
@@ -1217,18 +1219,20 @@ namespace Ralvovel.Forms
 				}
 				// more than 512
 				if( newFiles.Length > 512 ) {
-					MessageBox.Show( Application.MainForm.ActiveFilerForm, Resource.Language.Get("CreateFileAnyway", newFiles.Length),
-						Resource.Language.Get("CreateFileCaption"), MessageBoxButtons.YesNo );
+					if( MessageBox.Show( Application.MainForm.ActiveFilerForm, Resource.Language.Get("CreateFileAnyway", newFiles.Length),
+						Resource.Language.Get("CreateFileCaption"), MessageBoxButtons.YesNo ) == DialogResult.No ) {
+						return;
+					}
 				}
 				
 				foreach( string newFile in newFiles ) {
-					Application.CurrentDirectory = fiAct.Path;
+					Application.CurrentDirectory = fiAct.Path + Path.DirectorySeparatorChar;
 					string dir = null;
 					try {
 						dir = Path.GetFullPath( newFile );
 					}
 					catch {
-						MessageBox.Show(Resource.Language.Get("InvalidFileName") + "\n" + dir);
+						MessageBox.Show(Resource.Language.Get("InvalidFileName") + "\n" + newFile);
 						break;
 					}
 
@@ -1584,9 +1588,7 @@ namespace Ralvovel.Forms
 			if( fiAct != null ) {
 				if( e.Parameters.Length > 0 ) {
 					fiAct.FindMethod = GetFindMethod( e.Parameters[0] );
-					if( e.Parameters.Length > 1 && e.Parameters[1] == "MigemoSearch" ) {
-						fiAct.UseMigemo = true;
-					}
+					fiAct.UseMigemo = e.Parameters.Length > 1 && e.Parameters[1] == "MigemoSearch";
 				}
 				else {
 					fiAct.UseMigemo = false;
@@ -1634,7 +1636,7 @@ namespace Ralvovel.Forms
 		{
 			Filer fiAct = Application.MainForm.ActiveFiler;
 			if( fiAct != null ) {
-				if( string.IsNullOrEmpty(fiAct.FindText) ) {
+				if( string.IsNullOrEmpty(fiAct.FindText) && e.Parameters.Length == 0 ) {
 					// 文字列を入力させる
 					string findText = InputBox.Show(
 						Resource.Language.Get("FilerFindMessage"),
@@ -1665,7 +1667,7 @@ namespace Ralvovel.Forms
 		{
 			Filer fiAct = Application.MainForm.ActiveFiler;
 			if( fiAct != null ) {
-				if( string.IsNullOrEmpty(fiAct.FindText) ) {
+				if( string.IsNullOrEmpty(fiAct.FindText) && e.Parameters.Length == 0 ) {
 					// 文字列を入力させる
 					string findText = InputBox.Show(
 						Resource.Language.Get("FilerFindMessage"),
@@ -2134,7 +2136,7 @@ namespace Ralvovel.Forms
 				string[] selFiles = fiAct.SelectedFiles;
 				if	( selFiles.Length > 0 ) {
 					Point mousePos = fiAct.FocusedItemPosition;
-					FileOperation.ShowContextMenu( fiAct, mousePos, selFiles );
+					FileOperation.ShowContextMenu( fiAct, fiAct.PointToClient( mousePos ), selFiles );
 				}
 			}
 		}

@@ -55,7 +55,7 @@ namespace Ralvovel.Controls
 
         private FileGrouping grouping = ApplicationConfig.FilerOption.Grouping;
 
-        private IDictionary<string, ListViewItem> itemDictionary = new Dictionary<string, ListViewItem>(StringComparer.OrdinalIgnoreCase);
+        private IDictionary<string, ListViewItem> itemDictionary = new Dictionary<string, ListViewItem>(StringComparer.Ordinal);
 
         private LogicalOperation fileFilterMode = LogicalOperation.And;
 
@@ -252,7 +252,7 @@ namespace Ralvovel.Controls
             }
             ShowIcon = ApplicationConfig.FilerOption.ShowIcon;
             Sorting = SortOrder.Ascending;
-            ListViewItemSorter = new ListViewItemComparer(ApplicationConfig.FilerOption.DefaultSortType);
+            ListViewItemSorter = new ListViewItemComparer((FileInfoComparer)ApplicationConfig.FilerOption.DefaultSortType.Clone());
             LoopList = ApplicationConfig.FilerOption.LoopList;
 
             InitializeImageList();
@@ -333,9 +333,9 @@ namespace Ralvovel.Controls
 
             ListViewItem focusedItem = null;
             IDictionary<string, ListViewItem> removings =
-                new Dictionary<string, ListViewItem>(StringComparer.OrdinalIgnoreCase);
+                new Dictionary<string, ListViewItem>(StringComparer.Ordinal);
             IDictionary<string, ListViewItem> additions =
-                new Dictionary<string, ListViewItem>(StringComparer.OrdinalIgnoreCase);
+                new Dictionary<string, ListViewItem>(StringComparer.Ordinal);
             while (queue.Count > 0) {
                 FileSystemEventArgs e = queue.Dequeue();
                 switch (e.ChangeType) {
@@ -897,7 +897,7 @@ namespace Ralvovel.Controls
                         break;
                     case Column.FileRights:
                         var accessRule = info.CurrentAccessRule;
-                        subItems[i] = accessRule != null ? accessRule.ToString() : "";
+                        subItems[i] = accessRule != null ? accessRule.FileSystemRights.ToString() : "";
                         break;
                 }
                 ++i;
@@ -1152,7 +1152,7 @@ namespace Ralvovel.Controls
                     if (string.IsNullOrEmpty(name)) {
                         name = P.GetFileName(entry);
                     }
-                    history.Current = FocusedFile ?? path;
+                    history.Current = FocusedFile ?? path + P.DirectorySeparatorChar;
                     history.Back(i);
                     return true;
                 }
@@ -1166,7 +1166,7 @@ namespace Ralvovel.Controls
                     if (string.IsNullOrEmpty(name)) {
                         name = P.GetFileName(entry);
                     }
-                    history.Current = FocusedFile ?? path;
+                    history.Current = FocusedFile ?? path + P.DirectorySeparatorChar;
                     history.Forward(i);
                     return true;
                 }
@@ -1636,7 +1636,7 @@ namespace Ralvovel.Controls
                         if (dirname != path.ToLower().TrimEnd(P.DirectorySeparatorChar)) {
                             // 別のディレクトリから
                             string srcRoot = P.GetPathRoot(files[0]).TrimEnd(P.DirectorySeparatorChar);
-                            string dstRoot = P.GetPathRoot(path).TrimEnd(P.DirectorySeparatorChar);
+                            string dstRoot = P.GetPathRoot(path + P.DirectorySeparatorChar).TrimEnd(P.DirectorySeparatorChar);
                             e.Effect = (srcRoot == dstRoot) ? DragDropEffects.Move : DragDropEffects.Copy;
                             Application.MainForm.StatusBar.Text = "Shift : Move, Control : Copy (default: " + e.Effect + ")";
                         }
@@ -1701,7 +1701,7 @@ namespace Ralvovel.Controls
                 }
                 else {
                     string srcRoot = P.GetPathRoot(files[0]).TrimEnd(P.DirectorySeparatorChar).ToLower();
-                    string dstRoot = P.GetPathRoot(path).TrimEnd(P.DirectorySeparatorChar).ToLower();
+                    string dstRoot = P.GetPathRoot(path + P.DirectorySeparatorChar).TrimEnd(P.DirectorySeparatorChar).ToLower();
                     bool deleting = ((e.KeyState & 8) != 8) && ((srcRoot == dstRoot) || ((e.KeyState & 4) == 4));
                     var fileOperationOptions = FileOperationOptions.None;
                     if (ApplicationConfig.General.NoShellConfirmationDialogs) {
@@ -1806,7 +1806,7 @@ namespace Ralvovel.Controls
                             FileOperationOptions.HidesErrorDialogs;
                     }
                     FileOperation.RenameAsync(
-                        info.FullName, info.DirectoryName + P.DirectorySeparatorChar + e.Label
+                        info.FullName, StringEx.JoinPath(info.DirectoryName, e.Label)
                         , fileOperationOptions
                         , IntPtr.Zero, Resource.Language.Get("RenameProgressTitle")
                         , Rename_Callback
@@ -2551,7 +2551,7 @@ namespace Ralvovel.Controls
                     case CalculateDirectoryMode.FocusedFile:
                         var item = FocusedItem;
                         if (item != null) {
-                            if (itemsToCalculate.Count > 0) {
+                            if (calculatingFile != null) {
                                 itemsToCalculate.Enqueue(item);
                             }
                             else {
@@ -2563,7 +2563,7 @@ namespace Ralvovel.Controls
                         foreach (ListViewItem item2 in Items) {
                             itemsToCalculate.Enqueue(item2);
                         }
-                        if (itemsToCalculate.Count > 0) {
+                        while (itemsToCalculate.Count > 0 && calculatingFile == null) {
                             CalculateDirectoryFileSize(itemsToCalculate.Dequeue());
                         }
                         break;
@@ -2613,11 +2613,11 @@ namespace Ralvovel.Controls
                     }, delegate (object o, RunWorkerCompletedEventArgs e) {
                         lock (StaticSyncObject) {
                             Application.MainForm.StatusBar.Progress.Complete(obj);
+                            calculatingFile = null;
                             // Start subsequent process
-                            if (itemsToCalculate.Count > 0) {
+                            while (itemsToCalculate.Count > 0 && calculatingFile == null) {
                                 CalculateDirectoryFileSize(itemsToCalculate.Dequeue());
                             }
-                            calculatingFile = null;
                         }
                     });
                 Application.MainForm.StatusBar.Progress.Start(obj);
