@@ -447,7 +447,7 @@ namespace Ralvovel.Controls
                 itemDictionary.Remove(item.Name);
 
 
-                Items.RemoveAt(item.Index);
+                Items.Remove(item);
                 ((FileInfo)item.Tag).StopCalculating();
             }
 
