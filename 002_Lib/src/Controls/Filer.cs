@@ -389,6 +389,7 @@ namespace Ralvovel.Controls
 				container.Remove (migemo);
 				migemo.Dispose ();
 				migemo = null;
+				folderView.Matching = null;
 			}
 		}
 
