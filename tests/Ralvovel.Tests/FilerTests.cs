@@ -121,6 +121,20 @@ namespace Ralvovel.Tests
         }
 
         [Fact]
+        public void CalcDirSizeReachesTheFoldersAfterFilesAndAutoRefreshReportsChanges()
+        {
+            string left = ProgramFixture.NewFolder("a.txt", "d/", "d/k.txt");
+            FilerForm form = Open(left, ProgramFixture.NewFolder());
+            Do("change-sorttype", "", "FileName:Ascending");
+            WaitListed("a.txt", "d");
+            Do("calc-dir-size");
+            ProgramFixture.WaitFor(() => ProgramFixture.FindControls<FolderView>(form.LeftFiler).Single().Items[1].SubItems[FolderView.SizeColumnName].Text == "7 B", "the folder size");
+            ProgramFixture.Invoke(() => Active.ShowAutoRefreshMessage = true);
+            File.WriteAllText(left + "e.txt", "e");
+            ProgramFixture.WaitFor(() => Output(3).Contains("Created: " + left + "e.txt"), "the auto-refresh message");
+        }
+
+        [Fact]
         public void SelectAndSearchPickTheRightItemsAndCopyTheirPathsAndNames()
         {
             string left = ProgramFixture.NewFolder("a.txt", "b.txt", "c.png", "d/");
