@@ -327,7 +327,7 @@ namespace Ralvovel {
 				return;
 			}
 			if (!MainForm.IsDisposed && MainForm.IsHandleCreated) {
-				System.Windows.Forms.Application.Exit();
+				MainForm.Close(); // Mono's Application.Exit closes MDI children after their parent
 			}
 		}
 
@@ -493,7 +493,7 @@ namespace Ralvovel {
 			// Quits application when user closed main form
 			MainForm.Instance.FormClosed += 
 					delegate(object _sender, FormClosedEventArgs e) {
-						Exit();
+						System.Windows.Forms.Application.Exit();
 					};
 
 			// After main form shown, restore filer windows

@@ -565,7 +565,8 @@ namespace Ralvovel
 
 				return null;
 			
-			var param = text.Split(new [] { ' ' }, 3);
+			var match = System.Text.RegularExpressions.Regex.Match(text, @"^(.+) ([\d.,]+(?:pt)?) (.+)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+			var param = match.Success ? new [] { match.Groups[1].Value, match.Groups[2].Value, match.Groups[3].Value } : text.Split(new [] { ' ' }, 3);
 			if(param != null || param.Length != 0)
 			{
 				string family = param[0];
