@@ -22,7 +22,7 @@ namespace Ralvovel
 
         public override void Load()
         {
-            if(System.IO.File.Exists(
+            if(!ApplicationConfig.Safe && System.IO.File.Exists(
                 Resource.Path.ConfigDirectory + System.IO.Path.DirectorySeparatorChar + "FilerKeyboard.xml"))
             {
                 Collection = Ralvovel.Utilities.XmlSerializer.Load<ConfigItemCollection>(

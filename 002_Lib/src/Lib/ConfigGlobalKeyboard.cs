@@ -24,7 +24,7 @@ namespace Ralvovel
         {
             var file = StringEx.JoinPath(Resource.Path.ConfigDirectory, "GlobalKeyboard.xml");
 
-            if(System.IO.File.Exists(file))
+            if(!ApplicationConfig.Safe && System.IO.File.Exists(file))
             {
                 Collection = Ralvovel.Utilities.XmlSerializer.Load<ConfigItemCollection>(file);
             }

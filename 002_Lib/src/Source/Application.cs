@@ -453,8 +453,11 @@ namespace Ralvovel {
 			}
 			// Loads applications settings
 			try {
-				if (!commandLine.Options.ContainsKey("safe")) {
+				ApplicationConfig.Safe = commandLine.Options.ContainsKey("safe");
+				if (!ApplicationConfig.Safe) {
 					ApplicationConfig.Load();
+				} else {
+					foreach (ConfigBase config in new ConfigBase[] { ApplicationConfig.GlobalKeyboard, ApplicationConfig.FilerKeyboard, ApplicationConfig.FilerColors, ApplicationConfig.FileFilters }) { config.Load(); }
 				}
 				Resource.Load();
 			} catch (InvalidOperationException e) {

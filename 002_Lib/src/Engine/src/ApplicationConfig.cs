@@ -23,6 +23,9 @@ namespace Ralvovel
 
 		public static ConfigFileFilters FileFilters { get; } = new ConfigFileFilters();
 
+		/// <summary>-safe: the sections kept in DefaultConfig are read from there only.</summary>
+		public static bool Safe { get; set; }
+
 		private static ConfigBase[] Sections
 		{
 			get { return new ConfigBase[] { General, MainForm, FilerOption, ChildForms, GlobalKeyboard, FilerKeyboard, FilerColors, FileFilters }; }

@@ -402,7 +402,7 @@ namespace Ralvovel
 		
 		public override void Load()
 		{
-			if(!File.Exists(Resource.Path.ConfigDirectory + Path.DirectorySeparatorChar + "FileFilters.xml"))
+			if(ApplicationConfig.Safe || !File.Exists(Resource.Path.ConfigDirectory + Path.DirectorySeparatorChar + "FileFilters.xml"))
 			{ this.Collection = XmlSerializer.Load<ConfigItemCollection>(Resource.Path.DefaultConfigDirectory + Path.DirectorySeparatorChar + "FileFilters.xml"); }
 			else
 			{ this.Collection = XmlSerializer.Load<ConfigItemCollection>(Resource.Path.ConfigDirectory + Path.DirectorySeparatorChar + "FileFilters.xml"); }
