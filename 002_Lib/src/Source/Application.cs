@@ -327,7 +327,7 @@ namespace Ralvovel {
 				return;
 			}
 			if (!MainForm.IsDisposed && MainForm.IsHandleCreated) {
-				System.Windows.Forms.Application.Exit();
+				MainForm.Close(); // Mono's Application.Exit closes MDI children after their parent
 			}
 		}
 
@@ -453,8 +453,11 @@ namespace Ralvovel {
 			}
 			// Loads applications settings
 			try {
-				if (!commandLine.Options.ContainsKey("safe")) {
+				ApplicationConfig.Safe = commandLine.Options.ContainsKey("safe");
+				if (!ApplicationConfig.Safe) {
 					ApplicationConfig.Load();
+				} else {
+					foreach (ConfigBase config in new ConfigBase[] { ApplicationConfig.GlobalKeyboard, ApplicationConfig.FilerKeyboard, ApplicationConfig.FilerColors, ApplicationConfig.FileFilters }) { config.Load(); }
 				}
 				Resource.Load();
 			} catch (InvalidOperationException e) {
@@ -493,7 +496,7 @@ namespace Ralvovel {
 			// Quits application when user closed main form
 			MainForm.Instance.FormClosed += 
 					delegate(object _sender, FormClosedEventArgs e) {
-						Exit();
+						System.Windows.Forms.Application.Exit();
 					};
 
 			// After main form shown, restore filer windows
