@@ -8,6 +8,17 @@ namespace Ralvovel.Controls {
         private const uint MA_ACTIVATE = 1;
         private const uint MA_ACTIVATEANDEAT = 2;
 
+        // Mono leaves the grip margin out of the preferred width, so the last item overflows,
+        // and its ToolStripPanel keeps the strip's old width when MDI menus are merged into it
+        public override System.Drawing.Size GetPreferredSize(System.Drawing.Size proposedSize) {
+            return base.GetPreferredSize(proposedSize) + new System.Drawing.Size(GripMargin.Horizontal, 0);
+        }
+
+        protected override void OnItemAdded(ToolStripItemEventArgs e) {
+            base.OnItemAdded(e);
+            Width = PreferredSize.Width;
+        }
+
         protected override void WndProc(ref Message m) {
 
             base.WndProc(ref m);

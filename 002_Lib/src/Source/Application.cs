@@ -327,7 +327,7 @@ namespace Ralvovel {
 				return;
 			}
 			if (!MainForm.IsDisposed && MainForm.IsHandleCreated) {
-				MainForm.Close(); // Mono's Application.Exit closes MDI children after their parent
+				System.Windows.Forms.Application.Exit();
 			}
 		}
 
@@ -496,7 +496,7 @@ namespace Ralvovel {
 			// Quits application when user closed main form
 			MainForm.Instance.FormClosed += 
 					delegate(object _sender, FormClosedEventArgs e) {
-						System.Windows.Forms.Application.Exit();
+						Exit();
 					};
 
 			// After main form shown, restore filer windows
