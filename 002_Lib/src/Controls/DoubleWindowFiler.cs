@@ -85,6 +85,12 @@ namespace Ralvovel.Controls {
             }
         }
 
+        // Mono gives the focus to the SplitContainer itself when a dialog closes: hand it on to the active filer
+        protected override void OnGotFocus(EventArgs e) {
+            base.OnGotFocus(e);
+            ActiveFiler.Activate();
+        }
+
         private void LeftFilerEnterEventListener(object sender, EventArgs e) {
 
             this.ImeMode = ImeMode.Close;

@@ -210,6 +210,14 @@ namespace Ralvovel.Forms {
             Show();
         }
 
+        // A closed dialog enables the main form again; without a window manager Mono then focuses no control
+        protected override void OnEnabledChanged(EventArgs e) {
+            base.OnEnabledChanged(e);
+            if (Enabled && ActiveControl != null) {
+                BeginInvoke((MethodInvoker)(() => ActiveControl.Focus()));
+            }
+        }
+
         protected override void OnTextChanged(EventArgs e) {
             if (ApplicationConfig.General.UseNotifyIcon) {
                 notifyIcon.Text = Text;

@@ -554,7 +554,6 @@ namespace Ralvovel {
 			}
 
 			FormWindowState state = MainForm.WindowState;
-			MainForm.WindowState = FormWindowState.Minimized;
 			if (!commandLine.Options.ContainsKey("hide") || !ApplicationConfig.General.UseNotifyIcon) {
 				MainForm.Show();
 			}
