@@ -157,6 +157,9 @@ namespace Ralvovel.Tests
             Do("check-and-down");
             Assert.Equal("a.txt", ProgramFixture.Invoke(() => Path.GetFileName(Active.FocusedFile)));
             Assert.Equal(new[] { "c.png" }, Selected);
+            Do("check-and-down");
+            Do("check-and-down");
+            Assert.Equal(new[] { "c.png", "a.txt", "b.txt" }, Selected);
             Do("select-all");
             Assert.Equal(4, Selected.Length);
         }

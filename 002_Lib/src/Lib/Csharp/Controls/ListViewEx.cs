@@ -317,6 +317,9 @@ namespace Ralvovel.Controls
 					return true;
 				}
 			}
+			// Mono checks the selected items on Space before ProcessCmdKey: a key map's action goes first, as on Windows.
+			if (msg.Msg == WM_KEYDOWN && ((Keys)msg.WParam.ToInt32() & Keys.KeyCode) == Keys.Space && ProcessCmdKey(ref msg, Keys.Space | ModifierKeys))
+				return true;
 			return base.PreProcessMessage(ref msg);
 		}
 

@@ -2525,10 +2525,10 @@ namespace Ralvovel.Controls
         {
             Check();
             int next = FocusedItemIndex + 1;
-            ClearSelection(false);
             if (next < Items.Count) {
                 FocusedItemIndex = next;
             }
+            ClearSelection(false);
             try {
                 FocusedItem.Selected = true;
             }
