@@ -107,6 +107,8 @@ namespace Ralvovel.Tests
             File.Move(left + "b.txt", left + "B2.txt");
             ProgramFixture.WaitFor(() => ProgramFixture.ListedNames(Active).OrderBy(n => n, StringComparer.Ordinal)
                 .SequenceEqual(new[] { "A.TXT", "B2.txt", "a.txt", "d", "e.txt" }), "the list after changes on disk");
+            File.Delete(left + "a.txt");
+            ProgramFixture.WaitFor(() => ProgramFixture.FindControls<StatusStrip>(Active).Single().Text.Contains(" / 4 ("), "the status total");
         }
 
         [Theory]

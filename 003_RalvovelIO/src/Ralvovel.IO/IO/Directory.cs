@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Security;
 
@@ -9,7 +10,7 @@ namespace Ralvovel.IO
     public class Directory : FileInfoProvider
     {
         private readonly FileSystemWatcher watcher = new FileSystemWatcher();
-        private FileInfo[] infos = new FileInfo[0];
+        private Dictionary<string, FileInfo> infos = new Dictionary<string, FileInfo>();
 
         public Directory(int bufferBytes)
         {
@@ -18,9 +19,13 @@ namespace Ralvovel.IO
             watcher.Created += WatcherEventListener;
             watcher.Deleted += WatcherEventListener;
             // Names are taken from the full paths: with MONO_MANAGED_WATCHER e.Name is a full path.
-            watcher.Renamed += (sender, e) => Renamed?.Invoke(this, new DirectoryFileRenamedEventArgs(
-                System.IO.Path.GetDirectoryName(e.FullPath), System.IO.Path.GetFileName(e.FullPath),
-                System.IO.Path.GetFileName(e.OldFullPath)));
+            watcher.Renamed += (sender, e) =>
+            {
+                var args = new DirectoryFileRenamedEventArgs(System.IO.Path.GetDirectoryName(e.FullPath),
+                    System.IO.Path.GetFileName(e.FullPath), System.IO.Path.GetFileName(e.OldFullPath));
+                Follow(args.OldName, args.Info);
+                Renamed?.Invoke(this, args);
+            };
             watcher.Error += (sender, e) => Error?.Invoke(this, e);
         }
 
@@ -68,16 +73,16 @@ namespace Ralvovel.IO
             set { watcher.InternalBufferSize = value; }
         }
 
-        public override int Count => infos.Length;
+        public override int Count => infos.Count;
 
         public override void Refresh(RefreshProgressEventHandler progress)
         {
             string[] entries = System.IO.Directory.GetFileSystemEntries(Path);
-            var list = new FileInfo[entries.Length];
+            var list = new Dictionary<string, FileInfo>(entries.Length);
             int reported = -1;
             for (int i = 0; i < entries.Length; i++)
             {
-                list[i] = new FileInfo(entries[i]);
+                list[System.IO.Path.GetFileName(entries[i])] = new FileInfo(entries[i]);
                 int percent = (i + 1) * 100 / entries.Length;
                 if (percent != reported)
                 {
@@ -93,7 +98,7 @@ namespace Ralvovel.IO
             infos = list;
         }
 
-        public override IEnumerator GetEnumerator() => infos.GetEnumerator();
+        public override IEnumerator GetEnumerator() => infos.Values.GetEnumerator();
 
         /// <summary>Whether two folder paths are equal, ignoring trailing separators.</summary>
         public static bool PathEquals(string path1, string path2)
@@ -111,7 +116,18 @@ namespace Ralvovel.IO
                 System.IO.Path.GetDirectoryName(e.FullPath), System.IO.Path.GetFileName(e.FullPath));
             var handler = e.ChangeType == WatcherChangeTypes.Created ? Created
                 : e.ChangeType == WatcherChangeTypes.Deleted ? Deleted : Changed;
+            Follow(args.Name, e.ChangeType == WatcherChangeTypes.Deleted ? null : args.Info);
             handler?.Invoke(this, args);
+        }
+
+        /// <summary>Keeps the entries as the watcher reports them: drops oldName, then adds info unless it is null.</summary>
+        private void Follow(string oldName, FileInfo info)
+        {
+            infos.Remove(oldName);
+            if (info != null)
+            {
+                infos[info.Name] = info;
+            }
         }
 
         protected override void Dispose(bool disposing)

@@ -18,13 +18,13 @@ namespace Ralvovel.IO
         /// <summary>The listed path; a bad path throws DirectoryNotFound, IO or Security exceptions.</summary>
         public abstract string Path { get; set; }
 
-        /// <summary>The number of entries in the last snapshot.</summary>
+        /// <summary>The number of entries in the last snapshot, kept up to date by the reported changes.</summary>
         public abstract int Count { get; }
 
         /// <summary>Re-reads Path synchronously, reporting 0..100 and stopping when Cancel is set.</summary>
         public abstract void Refresh(RefreshProgressEventHandler progress);
 
-        /// <summary>Enumerates the <see cref="FileInfo"/> of the last snapshot.</summary>
+        /// <summary>Enumerates the <see cref="FileInfo"/> of the last snapshot, kept up to date by the reported changes.</summary>
         public abstract IEnumerator GetEnumerator();
     }
 }
