@@ -39,6 +39,15 @@ namespace Ralvovel.Tests
 
         static string Output(int lines) => ProgramFixture.Invoke(() => string.Join("\n", ProgramFixture.MainForm.Output.Items.Cast<object>().Reverse().Take(lines)));
 
+        /// <summary>Runs a filer action that asks a question and gives it the answer.</summary>
+        static void Answer(string action, DialogResult answer)
+        {
+            IAsyncResult done = ProgramFixture.MainForm.BeginInvoke(new Action(() => ActionManager.DoAction(action, "filer", ProgramFixture.MainForm, new ActionEventArgs())));
+            ProgramFixture.WaitFor(() => System.Windows.Forms.Application.OpenForms.Cast<Form>().Any(form => form.Modal), "the question");
+            ProgramFixture.Invoke(() => System.Windows.Forms.Application.OpenForms.Cast<Form>().Single(form => form.Modal).DialogResult = answer);
+            ProgramFixture.MainForm.EndInvoke(done);
+        }
+
         [Fact]
         public void NavigateOpensGoesUpToTheOldFolderAndTheRootAndKeepsHistoryStackAndLock()
         {
@@ -188,6 +197,12 @@ namespace Ralvovel.Tests
                 Focus("a.txt");
                 Do("moveto-recyclebin");
                 WaitListed("d");
+                Func<int> trashed = () => Directory.GetFileSystemEntries(ProgramFixture.Home + "/data/Trash", "*", SearchOption.AllDirectories).Length;
+                int entries = trashed();
+                Answer("empty-recyclebin", DialogResult.No);
+                Assert.Equal(entries, trashed());
+                Answer("empty-recyclebin", DialogResult.Yes);
+                Assert.Equal(2, trashed()); // files/ and info/
                 Do("rename", left + "d", "e");
                 WaitListed("e");
                 Assert.True(File.Exists(left + "e/k.txt"));

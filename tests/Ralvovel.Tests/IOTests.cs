@@ -201,7 +201,7 @@ namespace Ralvovel.Tests
         }
 
         [Fact]
-        public void DeleteToTrashEmptyItAndDeletePermanently()
+        public void DeleteToTrashAndDeletePermanently()
         {
             string old = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Make("data"));
@@ -217,8 +217,6 @@ namespace Ralvovel.Tests
                 Wait(cb => FileOperation.DeleteAsync(new[] { a }, FileOperationOptions.FOF_ALLOWUNDO | Quiet, IntPtr.Zero, "", cb));
                 Assert.Equal("2", File.ReadAllText(trash + "files/x y.2.txt"));
                 Assert.True(File.Exists(trash + "info/x y.2.txt.trashinfo"));
-                FileOperation.EmptyRecycleBin();
-                Assert.Equal(2, SysDir.GetFileSystemEntries(trash, "*", SearchOption.AllDirectories).Length); // files/ and info/
 
                 string b = Make("b.txt", "b");
                 Assert.False(Wait(cb => FileOperation.DeleteAsync(new[] { b }, Quiet, IntPtr.Zero, "", cb)).IsErrored || File.Exists(b));

@@ -72,9 +72,13 @@ namespace Ralvovel.IO
         public static void RenameAsync(string from, string to, FileOperationOptions options, IntPtr hwnd, string title, FileOperationCallback callback)
             => Run(new FileOperationResult(FileOperationFunc.FO_RENAME, new[] { from }, to), callback, file => RenameEntry(file, to));
 
-        /// <summary>Empties the user's trash.</summary>
+        /// <summary>Empties the user's trash after a Yes, as the shell asks when no flags are given.</summary>
         public static void EmptyRecycleBin()
         {
+            if (PrepareDelete(new[] { Path.Combine(TrashDirectory, "files") }, FileOperationOptions.AreYouSure, "Empty the trash").IsAborted)
+            {
+                return;
+            }
             foreach (string part in new[] { "files", "info" })
             {
                 string dir = Path.Combine(TrashDirectory, part);
