@@ -11,6 +11,7 @@ namespace Ralvovel.IO
     {
         private readonly FileSystemWatcher watcher = new FileSystemWatcher();
         private Dictionary<string, FileInfo> infos = new Dictionary<string, FileInfo>();
+        private readonly object gate = new object();
 
         public Directory(int bufferBytes)
         {
@@ -73,7 +74,10 @@ namespace Ralvovel.IO
             set { watcher.InternalBufferSize = value; }
         }
 
-        public override int Count => infos.Count;
+        public override int Count
+        {
+            get { lock (gate) return infos.Count; }
+        }
 
         public override void Refresh(RefreshProgressEventHandler progress)
         {
@@ -95,10 +99,14 @@ namespace Ralvovel.IO
                     }
                 }
             }
-            infos = list;
+            lock (gate) infos = list;
         }
 
-        public override IEnumerator GetEnumerator() => infos.Values.GetEnumerator();
+        // A copy: the watcher's events change the entries on other threads.
+        public override IEnumerator GetEnumerator()
+        {
+            lock (gate) return new List<FileInfo>(infos.Values).GetEnumerator();
+        }
 
         /// <summary>Whether two folder paths are equal, ignoring trailing separators.</summary>
         public static bool PathEquals(string path1, string path2)
@@ -123,10 +131,13 @@ namespace Ralvovel.IO
         /// <summary>Keeps the entries as the watcher reports them: drops oldName, then adds info unless it is null.</summary>
         private void Follow(string oldName, FileInfo info)
         {
-            infos.Remove(oldName);
-            if (info != null)
+            lock (gate)
             {
-                infos[info.Name] = info;
+                infos.Remove(oldName);
+                if (info != null)
+                {
+                    infos[info.Name] = info;
+                }
             }
         }
 
