@@ -39,6 +39,15 @@ namespace Ralvovel.Tests
 
         static string Output(int lines) => ProgramFixture.Invoke(() => string.Join("\n", ProgramFixture.MainForm.Output.Items.Cast<object>().Reverse().Take(lines)));
 
+        /// <summary>Runs a filer action that asks a question and gives it the answer.</summary>
+        static void Answer(string action, DialogResult answer)
+        {
+            IAsyncResult done = ProgramFixture.MainForm.BeginInvoke(new Action(() => ActionManager.DoAction(action, "filer", ProgramFixture.MainForm, new ActionEventArgs())));
+            ProgramFixture.WaitFor(() => System.Windows.Forms.Application.OpenForms.Cast<Form>().Any(form => form.Modal), "the question");
+            ProgramFixture.Invoke(() => System.Windows.Forms.Application.OpenForms.Cast<Form>().Single(form => form.Modal).DialogResult = answer);
+            ProgramFixture.MainForm.EndInvoke(done);
+        }
+
         [Fact]
         public void NavigateOpensGoesUpToTheOldFolderAndTheRootAndKeepsHistoryStackAndLock()
         {
@@ -107,6 +116,8 @@ namespace Ralvovel.Tests
             File.Move(left + "b.txt", left + "B2.txt");
             ProgramFixture.WaitFor(() => ProgramFixture.ListedNames(Active).OrderBy(n => n, StringComparer.Ordinal)
                 .SequenceEqual(new[] { "A.TXT", "B2.txt", "a.txt", "d", "e.txt" }), "the list after changes on disk");
+            File.Delete(left + "a.txt");
+            ProgramFixture.WaitFor(() => ProgramFixture.FindControls<StatusStrip>(Active).Single().Text.Contains(" / 4 ("), "the status total");
         }
 
         [Theory]
@@ -157,6 +168,9 @@ namespace Ralvovel.Tests
             Do("check-and-down");
             Assert.Equal("a.txt", ProgramFixture.Invoke(() => Path.GetFileName(Active.FocusedFile)));
             Assert.Equal(new[] { "c.png" }, Selected);
+            Do("check-and-down");
+            Do("check-and-down");
+            Assert.Equal(new[] { "c.png", "a.txt", "b.txt" }, Selected);
             Do("select-all");
             Assert.Equal(4, Selected.Length);
         }
@@ -183,6 +197,12 @@ namespace Ralvovel.Tests
                 Focus("a.txt");
                 Do("moveto-recyclebin");
                 WaitListed("d");
+                Func<int> trashed = () => Directory.GetFileSystemEntries(ProgramFixture.Home + "/data/Trash", "*", SearchOption.AllDirectories).Length;
+                int entries = trashed();
+                Answer("empty-recyclebin", DialogResult.No);
+                Assert.Equal(entries, trashed());
+                Answer("empty-recyclebin", DialogResult.Yes);
+                Assert.Equal(2, trashed()); // files/ and info/
                 Do("rename", left + "d", "e");
                 WaitListed("e");
                 Assert.True(File.Exists(left + "e/k.txt"));
