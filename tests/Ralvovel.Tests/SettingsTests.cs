@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -134,6 +135,47 @@ namespace Ralvovel.Tests
             {
                 ApplicationConfig.Safe = false;
                 File.Delete(file);
+            }
+        }
+
+        private static Process StartProgram(string tmp, string option)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(ProgramFixture.ExeDirectory, "Ralvovel.exe") + "\" " + option);
+            start.UseShellExecute = false;
+            start.EnvironmentVariables["TMPDIR"] = tmp;
+            return Process.Start(start);
+        }
+
+        [Fact]
+        public void SafeStartAndExitLeaveTheSavedSettingsFilesAsTheyWere()
+        {
+            ConfigGeneral general = ApplicationConfig.General;
+            string format = general.DateTimeFormat;
+            ProgramFixture.Invoke(() => { general.DateTimeFormat = "dd.MM.yyyy"; ApplicationConfig.Save(); });
+            try
+            {
+                string[] files = Directory.GetFiles(Resource.Path.ConfigDirectory);
+                byte[][] saved = files.Select(File.ReadAllBytes).ToArray();
+                // Its own temp folder: the -safe instance listens there and -exit finds it, not the fixture's program.
+                string tmp = ProgramFixture.NewFolder();
+                using (Process safe = StartProgram(tmp, "-safe"))
+                {
+                    for (int i = 0; i < 30 && !safe.WaitForExit(1000); i++)
+                    {
+                        StartProgram(tmp, "-exit").WaitForExit(30000);
+                    }
+                    bool ended = safe.HasExited;
+                    if (!ended)
+                    {
+                        safe.Kill();
+                    }
+                    Assert.True(ended, "the -safe instance ends");
+                }
+                Assert.Equal(saved, files.Select(File.ReadAllBytes).ToArray());
+            }
+            finally
+            {
+                ProgramFixture.Invoke(() => { general.DateTimeFormat = format; ApplicationConfig.Save(); });
             }
         }
 

@@ -37,9 +37,11 @@ namespace Ralvovel
 			{ config.Load(); }
 		}
 
-		/// <summary>Saves every section but the keyboards, which are never written.</summary>
+		/// <summary>Saves every section but the keyboards, which are never written; -safe writes nothing.</summary>
 		public static void Save()
 		{
+			if(Safe)
+			{ return; }
 			System.IO.Directory.CreateDirectory(Resource.Path.ConfigDirectory);
 			foreach(ConfigBase config in new ConfigBase[] { General, MainForm, FilerOption, ChildForms, FilerColors, FileFilters })
 			{ config.Save(); }
