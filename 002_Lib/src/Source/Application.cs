@@ -434,23 +434,6 @@ namespace Ralvovel {
 						MessageBoxIcon.Error);
 			}
 
-			// Loads PowerShell Runspace
-			try {
-				PowerShellHandler.LoadRunspace();
-				PowerShellHandler.SetCurrentDirectory(CurrentDirectory);
-			} catch (FileNotFoundException) {
-				isAvailablePowerShell = false;
-			} catch (TypeInitializationException) { // Already this exception must be excepted
-				isAvailablePowerShell = false;
-			} catch (DllNotFoundException) {
-				isAvailablePowerShell = false;
-			} catch(Exception e) {
-				MessageBox.Show(
-						e.ToString(),
-						Name,
-						MessageBoxButtons.OK,
-						MessageBoxIcon.Error);
-			}
 			// Loads applications settings
 			try {
 				ApplicationConfig.Safe = commandLine.Options.ContainsKey("safe");
@@ -476,6 +459,23 @@ namespace Ralvovel {
 				return 1;
 			}
 
+			// Loads PowerShell Runspace
+			try {
+				PowerShellHandler.LoadRunspace();
+				PowerShellHandler.SetCurrentDirectory(CurrentDirectory);
+			} catch (FileNotFoundException) {
+				isAvailablePowerShell = false;
+			} catch (TypeInitializationException) { // Already this exception must be excepted
+				isAvailablePowerShell = false;
+			} catch (DllNotFoundException) {
+				isAvailablePowerShell = false;
+			} catch(Exception e) {
+				MessageBox.Show(
+						e.ToString(),
+						Name,
+						MessageBoxButtons.OK,
+						MessageBoxIcon.Error);
+			}
 			// Loads Actions
 			ActionManager.LoadActions();
 			  
