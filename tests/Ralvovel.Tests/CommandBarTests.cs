@@ -172,6 +172,11 @@ namespace Ralvovel.Tests
                     Assert.Equal("", usr.Nodes.Cast<TreeNode>().Single().Text);
                     usr.Expand();
                     Assert.Contains("bin", usr.Nodes.Cast<TreeNode>().Select(n => n.Text));
+
+                    string folder = P.NewFolder("y/") + "y";
+                    DirectoryTreeView below = new DirectoryTreeView(folder);
+                    form.Controls.Add(below);
+                    Assert.Equal(folder, below.SelectedNode.FullPath);
                 }
             });
         }

@@ -105,7 +105,7 @@ namespace Ralvovel.Controls {
             this.ImageKey = FolderIconKey;
             this.SelectedImageKey = OpenedFolderIconKey;
 
-            rootDirectory = Path.GetPathRoot(path).TrimEnd('\\');
+            rootDirectory = Path.GetPathRoot(path).TrimEnd(Path.DirectorySeparatorChar);
 
             this.BuildTree(path);   // ツリーを構成
         }
@@ -485,7 +485,7 @@ namespace Ralvovel.Controls {
         public string RootDirectory {
             get { return this.rootDirectory; }
             set {
-                this.rootDirectory = value.TrimEnd('\\');
+                this.rootDirectory = value.TrimEnd(Path.DirectorySeparatorChar);
                 DoHeavyProcess(() => {
                     try {
                         Cursor.Current = Cursors.WaitCursor;
