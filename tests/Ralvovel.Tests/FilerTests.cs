@@ -225,13 +225,7 @@ namespace Ralvovel.Tests
         {
             FilerForm form = Open(ProgramFixture.NewFolder("a.txt"), ProgramFixture.NewFolder("b.txt"));
             Do("focus-right-filer");
-            ProgramFixture.Invoke(() =>
-            {
-                Timer timer = new Timer { Interval = 500 };
-                timer.Tick += (sender, e) => { timer.Dispose(); System.Windows.Forms.Application.OpenForms.Cast<Form>().Last(f => f.Modal).Close(); };
-                timer.Start();
-                ActionManager.DoAction("change-sorttype", "filer", ProgramFixture.MainForm, new ActionEventArgs());
-            });
+            Answer("change-sorttype", DialogResult.Cancel);
             ProgramFixture.WaitFor(() => form.RightFiler.Activated, "the focus on the right pane");
         }
     }

@@ -329,8 +329,10 @@ namespace Ralvovel.Forms {
                         lastActiveMdiChild = ActiveMdiChild;
                         ApplicationConfig.MainForm.Refresh();
                         ApplicationConfig.ChildForms.Refresh();
-                        ApplicationConfig.MainForm.Save();
-                        ApplicationConfig.ChildForms.Save();
+                        if (!ApplicationConfig.Safe) {
+                            ApplicationConfig.MainForm.Save();
+                            ApplicationConfig.ChildForms.Save();
+                        }
                         Win32.ReduceWorkingSet();
                         System.GC.Collect(System.GC.MaxGeneration);
                     }
