@@ -45,12 +45,14 @@ namespace Ralvovel.Tests
             return ProgramFixture.Invoke(() => ProgramFixture.MainForm.ActiveFilerForm);
         }
 
-        [Fact]
-        public void SecondProcessHandsItsFolderToTheRunningInstance()
+        [Theory]
+        [InlineData("Ralvovel.exe")]
+        [InlineData("DaldaTec.exe")]
+        public void SecondProcessHandsItsFolderToTheRunningInstance(string program)
         {
             Register();
             string folder = ProgramFixture.NewFolder("a.txt");
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(ProgramFixture.ExeDirectory, "Ralvovel.exe") + "\" \"" + folder + "\"");
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(ProgramFixture.ExeDirectory, program) + "\" \"" + folder + "\"");
             start.UseShellExecute = false;
             start.EnvironmentVariables["TMPDIR"] = Path.GetTempPath();
             using (Process second = Process.Start(start))
