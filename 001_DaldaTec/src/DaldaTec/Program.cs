@@ -25,6 +25,10 @@ namespace Ralvovel.Remoting.Programs {
 			if (commandLineArgs.Options.ContainsKey("restart")) {
 				if (application.IsStarted) {
 					application.RemoteControler.Exit();
+					// Exit only queues the old instance's end: start the new one once that no longer listens.
+					while (ApplicationProcess.IsListened(ApplicationProcess.GetID())) {
+						System.Threading.Thread.Sleep(100);
+					}
 				}
 				System.Diagnostics.Process.Start(ralvovelPath, commandLineString);
 				return;

@@ -71,7 +71,7 @@ namespace Ralvovel.Remoting
         // Mono's IPC channels are unix sockets, which are not securable, and its named mutex is private
         // to the process: a running instance is found by connecting to the socket it listens on.
         private static readonly bool IsWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
-        private static bool IsListened(string portName)
+        public static bool IsListened(string portName)
         {
             if (IsWindows)
             {
@@ -98,7 +98,7 @@ namespace Ralvovel.Remoting
                 return identity.Name;
             }
         }
-        private static string GetID()
+        public static string GetID()
         {
             return "RalvovelOnDebugAt" + Environment.UserName;
         }
