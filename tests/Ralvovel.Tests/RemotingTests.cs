@@ -122,13 +122,15 @@ namespace Ralvovel.Tests
         [InlineData("kill", "-kill", "-action=x", "a")]
         [InlineData("show activate")]
         [InlineData("hide action echo \"x y\"", "-hide", "-action=echo \"x y\"")]
-        [InlineData("show activate open a open b", "a", "b")]
-        [InlineData("show activate ActiveFollowedByInactive a,b", "-cd=xy", "a", "b")]
+        [InlineData("show activate open {0}a open {0}b", "a", "b")]
+        [InlineData("show activate open {0}a,{0}b open {0}c", "-fopen=pair", "a", "b", "c")]
+        [InlineData("show activate ActiveFollowedByInactive {0}a,{0}b", "-cd=xy", "a", "b")]
         public void CommandLineOptionsBecomeControllerCalls(string calls, params string[] arguments)
         {
             Recorder recorder = new Recorder();
             Execute(recorder, arguments);
-            Assert.Equal(calls, string.Join(" ", recorder.Calls));
+            // {0}: the folder the second start runs in, against which it makes relative folders absolute.
+            Assert.Equal(string.Format(calls, Environment.CurrentDirectory + "/"), string.Join(" ", recorder.Calls));
         }
     }
 }

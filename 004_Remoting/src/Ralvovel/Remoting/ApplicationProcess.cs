@@ -105,6 +105,8 @@ namespace Ralvovel.Remoting
         public void ExecuteCommandLine(CommandLine commandLine)
         {
             IRemoteControler controler = this.controler;
+            // Relative folders are meant from the folder this second start runs in, not the running instance's.
+            string[] files = Array.ConvertAll(commandLine.Files, Path.GetFullPath);
             if (commandLine.Options.ContainsKey("exit"))
             {
                 controler.Exit();
@@ -149,7 +151,7 @@ namespace Ralvovel.Remoting
                                 break;
                         }
 
-                        controler.ChangeDirectory(mode, commandLine.Files);
+                        controler.ChangeDirectory(mode, files);
                     }
                     else
                     {
@@ -161,21 +163,21 @@ namespace Ralvovel.Remoting
                                 if (commandLine.Files.Length > i + 1)
                                 {
                                     controler.OpenFilerWindow(
-                                        commandLine.Files[i],
-                                        commandLine.Files[i + 1]
+                                        files[i],
+                                        files[i + 1]
                                     );
                                 }
                                 else
                                 {
                                     controler.OpenFilerWindow(
-                                        commandLine.Files[i]
+                                        files[i]
                                     );
                                 }
                             }
                         }
                         else
                         {
-                            foreach (string file in commandLine.Files)
+                            foreach (string file in files)
                             {
                                 controler.OpenFilerWindow(file);
                             }
