@@ -71,7 +71,7 @@ namespace Ralvovel.Remoting
         // Mono's IPC channels are unix sockets, which are not securable, and its named mutex is private
         // to the process: a running instance is found by connecting to the socket it listens on.
         private static readonly bool IsWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
-        private static bool IsListened(string portName)
+        public static bool IsListened(string portName)
         {
             if (IsWindows)
             {
@@ -98,13 +98,15 @@ namespace Ralvovel.Remoting
                 return identity.Name;
             }
         }
-        private static string GetID()
+        public static string GetID()
         {
             return "RalvovelOnDebugAt" + Environment.UserName;
         }
         public void ExecuteCommandLine(CommandLine commandLine)
         {
             IRemoteControler controler = this.controler;
+            // Relative folders are meant from the folder this second start runs in, not the running instance's.
+            string[] files = Array.ConvertAll(commandLine.Files, Path.GetFullPath);
             if (commandLine.Options.ContainsKey("exit"))
             {
                 controler.Exit();
@@ -149,7 +151,7 @@ namespace Ralvovel.Remoting
                                 break;
                         }
 
-                        controler.ChangeDirectory(mode, commandLine.Files);
+                        controler.ChangeDirectory(mode, files);
                     }
                     else
                     {
@@ -161,21 +163,21 @@ namespace Ralvovel.Remoting
                                 if (commandLine.Files.Length > i + 1)
                                 {
                                     controler.OpenFilerWindow(
-                                        commandLine.Files[i],
-                                        commandLine.Files[i + 1]
+                                        files[i],
+                                        files[i + 1]
                                     );
                                 }
                                 else
                                 {
                                     controler.OpenFilerWindow(
-                                        commandLine.Files[i]
+                                        files[i]
                                     );
                                 }
                             }
                         }
                         else
                         {
-                            foreach (string file in commandLine.Files)
+                            foreach (string file in files)
                             {
                                 controler.OpenFilerWindow(file);
                             }
