@@ -12,7 +12,7 @@ namespace Ralvovel.Tests
             Assert.Equal("pair", commandLine.Options["fopen"]);
             Assert.Equal("", commandLine.Options["hide"]);
             Assert.Equal("echo \"x y\"", commandLine.Options["action"]);
-            Assert.Equal(new[] { "/tmp/a b", "c", "-" }, commandLine.Files);
+            Assert.Equal(new[] { "/tmp/a b", System.IO.Path.GetFullPath("c"), System.IO.Path.GetFullPath("-") }, commandLine.Files);
         }
     }
 }

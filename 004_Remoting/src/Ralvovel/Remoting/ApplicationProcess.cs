@@ -105,8 +105,6 @@ namespace Ralvovel.Remoting
         public void ExecuteCommandLine(CommandLine commandLine)
         {
             IRemoteControler controler = this.controler;
-            // Relative folders are meant from the folder this second start runs in, not the running instance's.
-            string[] files = Array.ConvertAll(commandLine.Files, Path.GetFullPath);
             if (commandLine.Options.ContainsKey("exit"))
             {
                 controler.Exit();
@@ -151,7 +149,7 @@ namespace Ralvovel.Remoting
                                 break;
                         }
 
-                        controler.ChangeDirectory(mode, files);
+                        controler.ChangeDirectory(mode, commandLine.Files);
                     }
                     else
                     {
@@ -163,21 +161,21 @@ namespace Ralvovel.Remoting
                                 if (commandLine.Files.Length > i + 1)
                                 {
                                     controler.OpenFilerWindow(
-                                        files[i],
-                                        files[i + 1]
+                                        commandLine.Files[i],
+                                        commandLine.Files[i + 1]
                                     );
                                 }
                                 else
                                 {
                                     controler.OpenFilerWindow(
-                                        files[i]
+                                        commandLine.Files[i]
                                     );
                                 }
                             }
                         }
                         else
                         {
-                            foreach (string file in files)
+                            foreach (string file in commandLine.Files)
                             {
                                 controler.OpenFilerWindow(file);
                             }

@@ -34,7 +34,8 @@ namespace Ralvovel.Utilities
                 }
                 else
                 {
-                    fileList.Add(argument);
+                    // Relative folders are meant from the folder the process started in, also when a running instance opens them.
+                    fileList.Add(System.IO.Path.GetFullPath(argument));
                 }
             }
             files = fileList.ToArray();
