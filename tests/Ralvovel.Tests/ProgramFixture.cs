@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -108,6 +109,15 @@ namespace Ralvovel.Tests
         public static T[] FindControls<T>(Control parent) where T : Control
         {
             return parent.Controls.OfType<T>().Concat(parent.Controls.Cast<Control>().SelectMany(FindControls<T>)).ToArray();
+        }
+
+        /// <summary>Starts a program of bin/ under mono; a running instance listens in the temp folder tmp.</summary>
+        public static Process Start(string program, string arguments, string tmp)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(ExeDirectory, program) + "\" " + arguments);
+            start.UseShellExecute = false;
+            start.EnvironmentVariables["TMPDIR"] = tmp;
+            return Process.Start(start);
         }
 
         /// <summary>A new empty folder of the test run, with a trailing separator.</summary>

@@ -52,10 +52,7 @@ namespace Ralvovel.Tests
         {
             Register();
             string folder = ProgramFixture.NewFolder("a.txt");
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(ProgramFixture.ExeDirectory, program) + "\" \"" + folder + "\"");
-            start.UseShellExecute = false;
-            start.EnvironmentVariables["TMPDIR"] = Path.GetTempPath();
-            using (Process second = Process.Start(start))
+            using (Process second = ProgramFixture.Start(program, "\"" + folder + "\"", Path.GetTempPath()))
             {
                 bool ended = second.WaitForExit(30000);
                 if (!ended)

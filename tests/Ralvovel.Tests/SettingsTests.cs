@@ -138,14 +138,6 @@ namespace Ralvovel.Tests
             }
         }
 
-        private static Process StartProgram(string tmp, string option)
-        {
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(ProgramFixture.ExeDirectory, "Ralvovel.exe") + "\" " + option);
-            start.UseShellExecute = false;
-            start.EnvironmentVariables["TMPDIR"] = tmp;
-            return Process.Start(start);
-        }
-
         [Fact]
         public void SafeStartAndExitLeaveTheSavedSettingsFilesAsTheyWere()
         {
@@ -158,11 +150,11 @@ namespace Ralvovel.Tests
                 byte[][] saved = files.Select(File.ReadAllBytes).ToArray();
                 // Its own temp folder: the -safe instance listens there and -exit finds it, not the fixture's program.
                 string tmp = ProgramFixture.NewFolder();
-                using (Process safe = StartProgram(tmp, "-safe"))
+                using (Process safe = ProgramFixture.Start("Ralvovel.exe", "-safe", tmp))
                 {
                     for (int i = 0; i < 30 && !safe.WaitForExit(1000); i++)
                     {
-                        StartProgram(tmp, "-exit").WaitForExit(30000);
+                        ProgramFixture.Start("Ralvovel.exe", "-exit", tmp).WaitForExit(30000);
                     }
                     bool ended = safe.HasExited;
                     if (!ended)
