@@ -173,10 +173,13 @@ namespace Ralvovel.Tests
                     usr.Expand();
                     Assert.Contains("bin", usr.Nodes.Cast<TreeNode>().Select(n => n.Text));
 
-                    string folder = P.NewFolder("y/") + "y";
+                    string folder = P.NewFolder("y/z/") + "y";
                     DirectoryTreeView below = new DirectoryTreeView(folder);
                     form.Controls.Add(below);
                     Assert.Equal(folder, below.SelectedNode.FullPath);
+                    DirectoryTreeView picker = new DirectoryTreeView(folder, DirectoryTreeViewMode.Picker);
+                    form.Controls.Add(picker);
+                    Assert.Equal(folder + "/z", picker.SelectedNode.FullPath);
                 }
             });
         }

@@ -149,7 +149,7 @@ namespace Ralvovel.Controls {
                     expandedCount = 0;
                     this.Nodes.Clear();
                     MapPath(path, (e) => {
-                        if(!Directory.Exists(e.Path)) {
+                        if(!Directory.Exists(e.Path + Path.DirectorySeparatorChar)) {
                             e.Cancel = true;
                             return;
                         }
