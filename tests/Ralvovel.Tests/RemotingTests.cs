@@ -65,6 +65,38 @@ namespace Ralvovel.Tests
             ProgramFixture.WaitFor(() => ProgramFixture.MainForm.FilerForms.Any(form => form.LeftFiler.Path + "/" == folder), "a filer window on " + folder);
         }
 
+        // With no instance listening, DaldaTec starts Ralvovel.exe beside it with the arguments that follow its own name,
+        // also when that name holds a ".." that the full executable path does not.
+        [Fact]
+        public void DaldaTecWithNoInstanceStartsRalvovelWithItsArguments()
+        {
+            string folder = ProgramFixture.NewFolder();
+            string daldaTec = Path.Combine("..", Path.GetFileName(ProgramFixture.ExeDirectory), "DaldaTec.exe");
+            ProgramFixture.Start(daldaTec, "-safe -hide \"" + folder + "\"", ProgramFixture.NewFolder()).WaitForExit(30000);
+            string started = null;
+            for (int i = 0; i < 100 && started == null; i++)
+            {
+                System.Threading.Thread.Sleep(100);
+                started = Directory.GetDirectories("/proc").FirstOrDefault(process => CommandLineOf(process).Contains(folder));
+            }
+            Assert.NotNull(started);
+            string[] arguments = CommandLineOf(started).SkipWhile(argument => !argument.EndsWith("Ralvovel.exe")).Skip(1).ToArray();
+            Process.GetProcessById(int.Parse(Path.GetFileName(started))).Kill();
+            Assert.Equal(new[] { "-safe", "-hide", folder, "" }, arguments);
+        }
+
+        private static string[] CommandLineOf(string process)
+        {
+            try
+            {
+                return File.ReadAllText(Path.Combine(process, "cmdline")).Split('\0');
+            }
+            catch (Exception)
+            {
+                return new string[0];
+            }
+        }
+
         // The first folder goes to the pane the mode names, the second to the other one.
         [Theory]
         [InlineData("-cd", "active")]

@@ -18,7 +18,7 @@ namespace Ralvovel.Remoting.Programs {
 			ralvovelPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Application.ExecutablePath), ralvovelFileName);
 
 
-			commandLineString = Environment.CommandLine[0] == '"' ? Environment.CommandLine.Substring(Application.ExecutablePath.Length + 2) : Environment.CommandLine.Substring(Application.ExecutablePath.Length);
+			commandLineString = Environment.CommandLine[0] == '"' ? Environment.CommandLine.Substring(Environment.CommandLine.IndexOf('"', 1) + 1) : Environment.CommandLine.Substring(Environment.GetCommandLineArgs()[0].Length);
 
 			ApplicationProcess application = new ApplicationProcess();
 			CommandLine commandLineArgs = new CommandLine();
