@@ -47,10 +47,11 @@ namespace Ralvovel
             // Initialize runspace
             try
             {
-                Pipeline pipeline = runspace.CreatePipeline();
-                pipeline.Commands.AddScript(File.ReadAllText(ApplicationConfig.General.PowerShellInitializationScriptPath));
-                pipeline.Invoke();
-                pipeline.Dispose();
+                using (Pipeline pipeline = runspace.CreatePipeline())
+                {
+                    pipeline.Commands.AddScript(File.ReadAllText(ApplicationConfig.General.PowerShellInitializationScriptPath));
+                    pipeline.Invoke();
+                }
             }
             catch (Exception e)
             {
@@ -93,14 +94,12 @@ namespace Ralvovel
 
         public static void ExecuteCommandAsync(string commandString)
         {
-            using (Pipeline pipeline = runspace.CreatePipeline())
-            {
-                pipeline.Commands.AddScript(commandString);
-                pipeline.Commands.Add("out-default");
-                pipeline.Commands[0].MergeMyResults(PipelineResultTypes.Error, PipelineResultTypes.Output);
+            Pipeline pipeline = runspace.CreatePipeline();
+            pipeline.Commands.AddScript(commandString);
+            pipeline.Commands.Add("out-default");
+            pipeline.Commands[0].MergeMyResults(PipelineResultTypes.Error, PipelineResultTypes.Output);
 
-                pipeline.InvokeAsync();
-            }
+            pipeline.InvokeAsync();
         }
 
         public static string GetCurrentDirectory()
@@ -324,7 +323,7 @@ namespace Ralvovel
                     return new Size((int)(clientSize.Width / (Application.MainForm.Output.Font.SizeInPoints * 1.2777777777777777)),
                         Application.MainForm.Output.ClientSize.Height / Application.MainForm.Output.Font.Height);
                 }
-                set { Application.MainForm.Output.ClientSize = new System.Drawing.Size(value.Width, value.Height); }
+                set { Application.MainForm.Output.ClientSize = new System.Drawing.Size((int)(value.Width * Application.MainForm.Output.Font.SizeInPoints * 1.2777777777777777), value.Height * Application.MainForm.Output.Font.Height); }
             }
 
             public override Coordinates CursorPosition
@@ -367,7 +366,7 @@ namespace Ralvovel
             {
                 get
                 {
-                    return new Size((int)(Application.MainForm.Output.Width / Application.MainForm.Output.Font.SizeInPoints * 1.2777777777777777),
+                    return new Size((int)(Application.MainForm.Output.Width / (Application.MainForm.Output.Font.SizeInPoints * 1.2777777777777777)),
                         Application.MainForm.Output.Height / Application.MainForm.Output.Font.Height);
                 }
             }
@@ -376,7 +375,7 @@ namespace Ralvovel
             {
                 get
                 {
-                    return new Size((int)(Application.MainForm.Output.Width / Application.MainForm.Output.Font.SizeInPoints * 1.2777777777777777),
+                    return new Size((int)(Application.MainForm.Output.Width / (Application.MainForm.Output.Font.SizeInPoints * 1.2777777777777777)),
                         Application.MainForm.Output.Height / Application.MainForm.Output.Font.Height);
                 }
             }
@@ -444,11 +443,11 @@ namespace Ralvovel
 
             public override Size WindowSize
             {
-                get { return new Size((int)(Application.MainForm.Output.Width / Application.MainForm.Output.Font.SizeInPoints * 1.2777777777777777), Application.MainForm.Output.Height / Application.MainForm.Output.Font.Height); }
+                get { return new Size((int)(Application.MainForm.Output.Width / (Application.MainForm.Output.Font.SizeInPoints * 1.2777777777777777)), Application.MainForm.Output.Height / Application.MainForm.Output.Font.Height); }
                 set
                 {
-                    Application.MainForm.Output.Width = value.Width;
-                    Application.MainForm.Output.Height = value.Height;
+                    Application.MainForm.Output.Width = (int)(value.Width * Application.MainForm.Output.Font.SizeInPoints * 1.2777777777777777);
+                    Application.MainForm.Output.Height = value.Height * Application.MainForm.Output.Font.Height;
                 }
             }
 

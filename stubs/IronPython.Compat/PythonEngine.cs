@@ -49,12 +49,8 @@ namespace IronPython.Hosting
 
         public void ExecuteFile(string path) => Captured(() => engine.ExecuteFile(path, scope));
 
-        // Not captured: the stream last given to SetStandardOutput may be closed by now.
-        public void Execute(string code)
-        {
-            engine.Runtime.IO.RedirectToConsole();
-            engine.Execute(code, scope);
-        }
+        // Not captured: the output goes where SetStandardOutput last sent it.
+        public void Execute(string code) => engine.Execute(code, scope);
 
         // Interactive input: an expression's value is printed to the output.
         public void ExecuteToConsole(string code) =>

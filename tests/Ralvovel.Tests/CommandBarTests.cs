@@ -76,7 +76,7 @@ namespace Ralvovel.Tests
             File.WriteAllText(folder + "s.py",
                 "from Ralvovel import ActionManager, ReplacementMacro, ReplacementMacroItem, ReplacementMacroCallback\n" +
                 "ActionManager.DoAction('echo \"script {0}\" ran')\n" +
-                "ReplacementMacro.MacroDictionary['Greet'] = ReplacementMacroItem(ReplacementMacroCallback(lambda a: 'hi ' + a.Parameters[1]))\n" +
+                "ReplacementMacro.MacroDictionary['Greet'] = ReplacementMacroItem(ReplacementMacroCallback(lambda a: print('greeting') or 'hi ' + a.Parameters[1]))\n" +
                 "print('captured')\n");
             P.DoAction("run-script", "global", "$(Env:RALVOVEL_TEST_SCRIPTS)s.py");
             Assert.Contains("script ran", Output());

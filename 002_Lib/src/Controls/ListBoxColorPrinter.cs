@@ -82,7 +82,7 @@ namespace Ralvovel.Controls {
         }
 
         private void DetachEvents() {
-            if(!ListBox.IsDisposed && ListBox.IsHandleCreated) {
+            if(!ListBox.IsDisposed) {
                 ListBox.DrawItem -= DrawItemEventListener;
             }
         }

@@ -48,7 +48,7 @@ namespace Ralvovel.Controls {
         }
 
         private void DetachEvents() {
-            if(!target.IsDisposed && target.IsHandleCreated) {
+            if(!target.IsDisposed) {
                 target.Enter -= EnterEventListener;
                 target.Leave -= LeaveEventListener;
             }

@@ -81,10 +81,8 @@ namespace Ralvovel
                             form.LeftFiler.BackColor = Color.Empty;
                             form.RightFiler.BackColor = Color.Empty;
 
-                            var fs = new FileStream(
-                                backgroundImage, FileMode.Open, FileAccess.Read);
+                            var fs = new MemoryStream(File.ReadAllBytes(backgroundImage));
                             var image = Image.FromStream(fs);
-                            fs.Close();
 
                             form.LeftFiler.BackgroundImage = image;
                             form.RightFiler.BackgroundImage = image;

@@ -370,14 +370,14 @@ namespace Ralvovel {
 				if (Process.IsStarted) {
 					Process.Exit();
 				}
-				FileOperation.Execute("runas","C:\\WINDOWS\\system32\\cmd.exe","/C \"\""+StringEx.CombinePath(Resource.Path.ExeDirectory,"NgenInstall.bat")+"\" \""+Resource.Path.ExeDirectory+"\"\"");
+				FileOperation.Execute("runas",Path.Combine(Environment.SystemDirectory,"cmd.exe"),"/C \"\""+StringEx.CombinePath(Resource.Path.ExeDirectory,"NgenInstall.bat")+"\" \""+Resource.Path.ExeDirectory+"\"\"");
 
 				return 0;
 			} else if (commandLine.Options.ContainsKey("uninstall")) {
 				if (Process.IsStarted) {
 					Process.Exit();
 				}
-				FileOperation.Execute("runas","C:\\WINDOWS\\system32\\cmd.exe","/C \"\""+StringEx.CombinePath(Resource.Path.ExeDirectory,"NgenUninstall.bat")+"\" \""+Resource.Path.ExeDirectory+"\"\"");
+				FileOperation.Execute("runas",Path.Combine(Environment.SystemDirectory,"cmd.exe"),"/C \"\""+StringEx.CombinePath(Resource.Path.ExeDirectory,"NgenUninstall.bat")+"\" \""+Resource.Path.ExeDirectory+"\"\"");
 
 				FileOperation.Delete(
 						new string[] {

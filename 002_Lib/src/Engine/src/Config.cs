@@ -495,7 +495,7 @@ namespace Ralvovel
 		{ return new Font(name, size, style); }
 
 		public object Clone()
-		{ return new ConfigFont(this.GetFont()); }
+		{ using(Font font = this.GetFont()) { return new ConfigFont(font); } }
 	}
 
 
@@ -567,7 +567,7 @@ namespace Ralvovel
 			
 			var match = System.Text.RegularExpressions.Regex.Match(text, @"^(.+) ([\d.,]+(?:pt)?) (.+)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 			var param = match.Success ? new [] { match.Groups[1].Value, match.Groups[2].Value, match.Groups[3].Value } : text.Split(new [] { ' ' }, 3);
-			if(param != null || param.Length != 0)
+			if(param.Length == 3)
 			{
 				string family = param[0];
 
@@ -631,10 +631,9 @@ namespace Ralvovel
 			{
 				string description;
 				if(Resource.Language.TryGetValue(this.DescriptionValue, out description))
-				{ this.DescriptionValue = description; }
+				{ return description; }
 				else
-				{ this.DescriptionValue = ""; }
-				return this.DescriptionValue;
+				{ return ""; }
 			}
 		}
 	}

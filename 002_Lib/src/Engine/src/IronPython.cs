@@ -65,8 +65,11 @@ namespace Ralvovel
 				using(MemoryStream stream = new MemoryStream())
 				{
 					engine.SetStandardOutput(stream);
-					engine.ExecuteFile(Path.GetFullPath(path));
-					str = Encoding.ASCII.GetString(stream.ToArray());
+					try
+					{ engine.ExecuteFile(Path.GetFullPath(path)); }
+					finally
+					{ engine.SetStandardOutput(Console.OpenStandardOutput()); }
+					str = Encoding.UTF8.GetString(stream.ToArray());
 				}
 				return str;
 			}
@@ -93,8 +96,11 @@ namespace Ralvovel
 				using(MemoryStream stream = new MemoryStream())
 				{
 					engine.SetStandardOutput(stream);
-					engine.ExecuteToConsole(code);
-					str = Encoding.ASCII.GetString(stream.ToArray());
+					try
+					{ engine.ExecuteToConsole(code); }
+					finally
+					{ engine.SetStandardOutput(Console.OpenStandardOutput()); }
+					str = Encoding.UTF8.GetString(stream.ToArray());
 				}
 				return str;
 			}

@@ -50,11 +50,13 @@ namespace Ralvovel.Controls
 		protected override void OnEnter(EventArgs e)
 		{
 			Height = ApplicationConfig.MainForm.MaximizedOutputHeight;
+			base.OnEnter(e);
 		}
 		
 		protected override void OnLeave(EventArgs e)
 		{
 			Height = ApplicationConfig.MainForm.OutputHeight;
+			base.OnLeave(e);
 		}
 		
 		public void Add(string str)
@@ -74,6 +76,7 @@ namespace Ralvovel.Controls
 			
 			if (!IsDisposed && IsHandleCreated) {
 				Items.Add("");
+				CutLines();
 				ScrollToBottom();
 			}
 		}

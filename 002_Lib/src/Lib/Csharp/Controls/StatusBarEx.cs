@@ -49,6 +49,7 @@ namespace Ralvovel.Controls
 				container.Dispose();
 				disposed = true;
 			}
+			base.Dispose(disposing);
 		}
 	}
 }

@@ -87,6 +87,7 @@ namespace Ralvovel.Controls
 			}
 			
 			this.windowBar.Items.Remove(this);
+			Image.Dispose();
 			form.Dispose();
 		}
 		

@@ -41,9 +41,11 @@ namespace Ralvovel.Dialogs
         /// </summary>
         public static string Show(string message, string caption, string defaultString)
         {
-            Dialog dialog = new Dialog(message, caption, defaultString);
-            DialogResult result = dialog.ShowDialog();
-            return result == DialogResult.OK ? dialog.TextBox.Text : null;
+            using (Dialog dialog = new Dialog(message, caption, defaultString))
+            {
+                DialogResult result = dialog.ShowDialog();
+                return result == DialogResult.OK ? dialog.TextBox.Text : null;
+            }
         }
 
         /// <summary>
