@@ -180,6 +180,10 @@ namespace Ralvovel.Tests
                     DirectoryTreeView picker = new DirectoryTreeView(folder, DirectoryTreeViewMode.Picker);
                     form.Controls.Add(picker);
                     Assert.Equal(folder + "/z", picker.SelectedNode.FullPath);
+                    string single = P.NewFolder("y/z/w/") + "y";
+                    DirectoryTreeView onlyChild = new DirectoryTreeView(single, DirectoryTreeViewMode.Picker);
+                    form.Controls.Add(onlyChild);
+                    Assert.Equal(single + "/z", onlyChild.SelectedNode.FullPath);
                 }
             });
         }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Ralvovel.Controls;
 using Ralvovel.Forms;
@@ -118,6 +119,33 @@ namespace Ralvovel.Tests
                 .SequenceEqual(new[] { "A.TXT", "B2.txt", "a.txt", "d", "e.txt" }), "the list after changes on disk");
             File.Delete(left + "a.txt");
             ProgramFixture.WaitFor(() => ProgramFixture.FindControls<StatusStrip>(Active).Single().Text.Contains(" / 4 ("), "the status total");
+            Focus("d");
+            Do("open");
+            Directory.Delete(left + "d");
+            Do("refresh");
+            Do("goup");
+            ProgramFixture.WaitFor(() => ProgramFixture.ListedNames(Active).Contains("e.txt"), "the list after the open folder was removed");
+        }
+
+        [Fact]
+        public void IconsReachAPaneWhileTheOtherPaneChangesFolder()
+        {
+            FilerForm form = Open(ProgramFixture.NewFolder(Enumerable.Range(0, 100).Select(i => i + ".exe").ToArray()), ProgramFixture.NewFolder("b.exe"));
+            Func<ListViewItem> b = () => ProgramFixture.FindControls<FolderView>(form.RightFiler).Single().Items[0];
+            ProgramFixture.WaitFor(() => b().ImageKey == "b.exe", "the first icon of b.exe");
+            ProgramFixture.Invoke(() =>
+            {
+                form.LeftFiler.RefreshList();
+                Thread.Sleep(300);
+                form.RightFiler.RefreshList(); // b.exe joins the batch of the left pane's icons
+                Thread.Sleep(300);
+            });
+            ProgramFixture.Invoke(() =>
+            {
+                Thread.Sleep(1000);
+                form.LeftFiler.Path = ProgramFixture.NewFolder(); // the left items leave before the batch is set
+            });
+            ProgramFixture.WaitFor(() => b().ImageKey == "b.exe", "the icon of b.exe");
         }
 
         [Theory]

@@ -53,6 +53,7 @@ namespace Ralvovel.Controls {
 
         private DirectoryTreeViewMode view;
         private int expandedCount;
+        private bool reselecting;
 
         private string rootDirectory;
 
@@ -445,11 +446,13 @@ namespace Ralvovel.Controls {
             switch(this.view) { // ビューを指定
                 case DirectoryTreeViewMode.Picker:    // ディレクトリ選択ダイアログ風の表示
                     if(
-                        e.Node.Parent != null
+                        !reselecting
+                        && e.Node.Parent != null
                         && e.Node == e.Node.Parent.Nodes[0]
                         && e.Node.Parent.Nodes.Count == 1
                         && e.Node.Nodes.Count > 0
                     ) {
+                        reselecting = true;
                         DoHeavyProcess(() => {
                             try {                                
                                 string parentPath = e.Node.Parent.FullPath;
@@ -464,6 +467,7 @@ namespace Ralvovel.Controls {
                                 }
                             } catch(DirectoryNotFoundException) { }
                         });
+                        reselecting = false;
                     }
                     break;
             }

@@ -339,7 +339,10 @@ namespace Ralvovel.Controls
 				ThreadPool.QueueUserWorkItem (delegate (object obj)
 				{
 					RefreshDriveInfo ();
-					BeginInvoke (new MethodInvoker (() => RefreshStatusBar ()));
+					try {
+						BeginInvoke (new MethodInvoker (() => RefreshStatusBar ()));
+					} catch (InvalidOperationException) {
+					}
 				});
 			}
 		}
@@ -498,7 +501,7 @@ namespace Ralvovel.Controls
 							ApplicationConfig.FilerOption.FileSizeScale, ApplicationConfig.FilerOption.ByteScalePrefix);
 					spaceString = StringEx.GetFileSizeString (totalSize,
 							ApplicationConfig.FilerOption.FileSizeScale, ApplicationConfig.FilerOption.ByteScalePrefix);
-				} catch (IOException) {
+				} catch (Exception e) when (e is IOException || e is ArgumentException) {
 					volumeLabel = unknownString;
 					usingSpaceString = unknownString;
 					freeSpaceString = unknownString;

@@ -173,19 +173,26 @@ namespace Ralvovel.Dialogs
             private void RefreshDriveListThread(object obj)
             {
                 RefreshDriveListParameter param = (RefreshDriveListParameter)obj;
-                if (System.IO.Directory.Exists(param.DrivePath))
+                try
                 {
-                    string volumeLabel;
-                    string fileSystemName;
-                    Win32.GetVolumeInformation(param.DrivePath, out volumeLabel, out fileSystemName);
+                    if (System.IO.Directory.Exists(param.DrivePath))
+                    {
+                        string volumeLabel;
+                        string fileSystemName;
+                        Win32.GetVolumeInformation(param.DrivePath, out volumeLabel, out fileSystemName);
+                        if (InvokeRequired)
+                        {
+                            Invoke(new Action<RefreshDriveListUserState>(RefreshDriveListInvoker), new RefreshDriveListUserState(param.DrivePath, volumeLabel));
+                        }
+                    }
                     if (InvokeRequired)
                     {
-                        Invoke(new Action<RefreshDriveListUserState>(RefreshDriveListInvoker), new RefreshDriveListUserState(param.DrivePath, volumeLabel));
+                        Invoke(new Action<RefreshDriveListCounter>(RefreshDriveListCompleted), param.Counter);
                     }
                 }
-                if (InvokeRequired)
+                catch (InvalidOperationException)
                 {
-                    Invoke(new Action<RefreshDriveListCounter>(RefreshDriveListCompleted), param.Counter);
+                    // The dialog has been closed.
                 }
             }
 
@@ -242,7 +249,7 @@ namespace Ralvovel.Dialogs
                             else if (e.KeyCode == Keys.Apps) //Application/Menu key
                             {
                                 path = Result;
-                                if (!String.IsNullOrEmpty(path))
+                                if (!String.IsNullOrEmpty(path) && driveList.FocusedItem != null)
                                 {
                                     System.Drawing.Point location = new System.Drawing.Point(16, 16 * (driveList.FocusedItem.Index + 1));
                                     Ralvovel.IO.FileOperation.ShowContextMenu(driveList, location, new string[] { path });

@@ -170,8 +170,10 @@ namespace Ralvovel.Controls
                     g.DrawImage(largeShield, 16, 16, 16, 16);
                 }
 
-                SmallUACShieldMark = smallShield;
-                LargeUACShieldMark = largeShield;
+                SmallUACShieldMark = smallShieldConversion;
+                LargeUACShieldMark = largeShieldConversion;
+                smallShield.Dispose();
+                largeShield.Dispose();
             }
 
 
@@ -216,9 +218,9 @@ namespace Ralvovel.Controls
             if (!string.IsNullOrEmpty(ApplicationConfig.FilerOption.BackgroundImage)) {
                 try {
                     BackColor = Drawing.Color.Empty;
-                    var file = new FileStream(ApplicationConfig.FilerOption.BackgroundImage, FileMode.Open, FileAccess.Read);
-                    BackgroundImage = Drawing.Image.FromStream(file);
-                    file.Close();
+                    using (var file = new FileStream(ApplicationConfig.FilerOption.BackgroundImage, FileMode.Open, FileAccess.Read)) {
+                        BackgroundImage = Drawing.Image.FromStream(file);
+                    }
                     BackgroundImageTiled = ApplicationConfig.FilerOption.BackgroundImageTiled;
                 }
                 catch (Exception) {
@@ -717,7 +719,10 @@ namespace Ralvovel.Controls
 
         private void ListWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (!e.Cancelled) {
+            if (e.Error != null) {
+                Application.AddOutput(e.Error.Message);
+            }
+            else if (!e.Cancelled) {
                 var argument = (ListWorkerArgument)e.Result;
                 var infos = argument.Infos;
                 ListViewItem focusedItem = null;
@@ -1506,7 +1511,7 @@ namespace Ralvovel.Controls
                 var folderView = queueItem.Item.ListView as FolderView;
                 if (folderView == null) {
                     // Finished on other page.
-                    return;
+                    continue;
                 }
                 if (queueItem.Icon == null) {
                     if (queueItem.Key.StartsWith(":.")) {
