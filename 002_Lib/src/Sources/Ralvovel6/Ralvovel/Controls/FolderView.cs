@@ -218,9 +218,8 @@ namespace Ralvovel.Controls
             if (!string.IsNullOrEmpty(ApplicationConfig.FilerOption.BackgroundImage)) {
                 try {
                     BackColor = Drawing.Color.Empty;
-                    using (var file = new FileStream(ApplicationConfig.FilerOption.BackgroundImage, FileMode.Open, FileAccess.Read)) {
-                        BackgroundImage = Drawing.Image.FromStream(file);
-                    }
+                    var file = new MemoryStream(File.ReadAllBytes(ApplicationConfig.FilerOption.BackgroundImage));
+                    BackgroundImage = Drawing.Image.FromStream(file);
                     BackgroundImageTiled = ApplicationConfig.FilerOption.BackgroundImageTiled;
                 }
                 catch (Exception) {
