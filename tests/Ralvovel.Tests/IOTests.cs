@@ -95,7 +95,7 @@ namespace Ralvovel.Tests
                 dir.Refresh((s, e) => percents.Add(e.ProgressPercentage));
                 var infos = dir.Cast<FileInfo>().ToDictionary(i => i.Name);
                 Assert.Equal(new[] { "a.txt", "sub" }, infos.Keys.OrderBy(n => n));
-                Assert.True(infos["a.txt"].Length == 5 && infos["sub"].IsDirectory && percents.Last() == 100);
+                Assert.True(infos["a.txt"].Length == 5 && infos["sub"].IsDirectory && infos["sub"].Exists && percents.Last() == 100);
                 Make("b.txt", "");
                 dir.Refresh((s, e) => e.Cancel = true);
                 Assert.Equal(2, dir.Count);

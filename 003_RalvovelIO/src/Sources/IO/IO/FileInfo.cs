@@ -176,7 +176,7 @@ public class FileInfo : System.IComparable, System.IComparable<FileInfo>
 	/// </summary>
 	public void Refresh ()
 	{
-		Refresh (new System.IO.FileInfo (fullName));
+		Refresh (System.IO.Directory.Exists (fullName) ? (System.IO.FileSystemInfo)new System.IO.DirectoryInfo (fullName) : new System.IO.FileInfo (fullName));
 	}
 	
 	private void Refresh (System.IO.FileSystemInfo info)
@@ -247,11 +247,12 @@ public class FileInfo : System.IComparable, System.IComparable<FileInfo>
 	{
 		Refresh ();
 		if (IsDirectory) {
+			StopCalculating ();
 			length = 0;
 			worker = new DirectoryListWorker (FullName, true);
 			worker.ProgressChanged += (sender, e) => {
 				var infos = e.UserState as FileInfo[];
-				if (infos != null) {
+				if (infos != null && sender == worker) {
 					foreach (var info in infos) {
 						if (!info.IsDirectory) length += info.Length;
 					}
@@ -260,8 +261,8 @@ public class FileInfo : System.IComparable, System.IComparable<FileInfo>
 			worker.ProgressChanged += progressChanged;
 			worker.RunWorkerCompleted += completed;
 			worker.RunWorkerCompleted += (e, s) => {
-				worker.Dispose ();
-				worker = null;
+				((DirectoryListWorker)e).Dispose ();
+				if (e == worker) worker = null;
 			};
 			worker.Start ();
 		}
