@@ -175,6 +175,9 @@ namespace Ralvovel.Tests
             string inner = P("dst/d");
             Assert.True(Wait(cb => FileOperation.MoveAsync(new[] { inner }, inner, Quiet, IntPtr.Zero, "", cb)).IsErrored);
             Assert.True(File.Exists(P("dst/d/g.txt")));
+            FileOperation.CopyToClipboard(new[] { P("dst") });
+            Assert.True(Wait(cb => FileOperation.PasteClipboardFiles(inner, Quiet, IntPtr.Zero, "", cb)).IsErrored);
+            Assert.False(SysDir.Exists(P("dst/d/dst")));
             string other = Path.Combine("/dev/shm", Path.GetFileName(root)); // another mount
             if (SysDir.Exists("/dev/shm"))
             {

@@ -302,6 +302,11 @@ namespace Ralvovel.IO
         {
             if (System.IO.Directory.Exists(from))
             {
+                // A copy into one of its subfolders would list itself again at every level: refused, as by the shell.
+                if (Path.GetDirectoryName(to).StartsWith(from + "/", StringComparison.Ordinal))
+                {
+                    throw new IOException("Cannot copy " + from + " into its own subfolder.");
+                }
                 // Listed before the copy is made, so that copying a folder into itself ends.
                 string[] entries = System.IO.Directory.GetFileSystemEntries(from);
                 System.IO.Directory.CreateDirectory(to);
