@@ -134,5 +134,13 @@ namespace Ralvovel.Tests
         {
             Assert.Throws<FileNotFoundException>(() => new Migemo("/nonexistent/migemo-dict"));
         }
+
+        [Fact]
+        public void ExtractedIconsReleaseTheirImageWhenDisposed()
+        {
+            System.Drawing.Icon icon = Shell.ExtractIcon("shell32.dll", 3)[1];
+            icon.Dispose();
+            Assert.Throws<ObjectDisposedException>(() => icon.ToBitmap());
+        }
     }
 }

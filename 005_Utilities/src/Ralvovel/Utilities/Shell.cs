@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Runtime.InteropServices;
 
 namespace Ralvovel.Utilities
 {
@@ -48,7 +49,27 @@ namespace Ralvovel.Utilities
         /// <summary>[0] large, [1] small shell32 icon of the index.</summary>
         public static Icon[] ExtractIcon(string file, int index)
         {
-            return new[] { Icon.FromHandle(((Bitmap)Draw(index, 32)).GetHicon()), Icon.FromHandle(((Bitmap)Draw(index, 16)).GetHicon()) };
+            return new[] { ToIcon(Draw(index, 32)), ToIcon(Draw(index, 16)) };
+        }
+
+        /// <summary>An icon that owns a copy of the image: an icon from a handle does not own it, so the handle is released here.</summary>
+        private static Icon ToIcon(Image image)
+        {
+            using (Bitmap bitmap = (Bitmap)image)
+            {
+                IntPtr handle = bitmap.GetHicon();
+                Icon icon = (Icon)Icon.FromHandle(handle).Clone();
+                // A Windows icon handle; on Mono an image of libgdiplus.
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                {
+                    DestroyIcon(handle);
+                }
+                else
+                {
+                    GdipDisposeImage(handle);
+                }
+                return icon;
+            }
         }
 
         public static void GetUnknownIconImage(out Image large, out Image small)
@@ -102,6 +123,12 @@ namespace Ralvovel.Utilities
             }
             return bitmap;
         }
+
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr handle);
+
+        [DllImport("gdiplus.dll")]
+        private static extern int GdipDisposeImage(IntPtr image);
     }
 
     public enum IconSize
