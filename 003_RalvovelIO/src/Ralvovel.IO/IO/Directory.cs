@@ -56,7 +56,10 @@ namespace Ralvovel.IO
                 }
                 try
                 {
-                    System.IO.Directory.EnumerateFileSystemEntries(path).GetEnumerator().MoveNext();
+                    using (IEnumerator<string> entries = System.IO.Directory.EnumerateFileSystemEntries(path).GetEnumerator())
+                    {
+                        entries.MoveNext();
+                    }
                 }
                 catch (UnauthorizedAccessException e)
                 {

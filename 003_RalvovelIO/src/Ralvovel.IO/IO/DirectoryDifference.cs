@@ -62,7 +62,8 @@ namespace Ralvovel.IO
                 var t = new FileInfo(other);
                 if (s.IsDirectory && t.IsDirectory)
                 {
-                    if (recursive)
+                    // Symbolic links to folders are not followed: they may loop.
+                    if (recursive && ((s.Attributes | t.Attributes) & System.IO.FileAttributes.ReparsePoint) == 0)
                     {
                         Compare(entry, other);
                     }
