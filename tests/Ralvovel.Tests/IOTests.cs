@@ -95,7 +95,7 @@ namespace Ralvovel.Tests
                 dir.Refresh((s, e) => percents.Add(e.ProgressPercentage));
                 var infos = dir.Cast<FileInfo>().ToDictionary(i => i.Name);
                 Assert.Equal(new[] { "a.txt", "sub" }, infos.Keys.OrderBy(n => n));
-                Assert.True(infos["a.txt"].Length == 5 && infos["sub"].IsDirectory && percents.Last() == 100);
+                Assert.True(infos["a.txt"].Length == 5 && infos["sub"].IsDirectory && infos["sub"].Exists && percents.Last() == 100);
                 Make("b.txt", "");
                 dir.Refresh((s, e) => e.Cancel = true);
                 Assert.Equal(2, dir.Count);
@@ -175,6 +175,9 @@ namespace Ralvovel.Tests
             string inner = P("dst/d");
             Assert.True(Wait(cb => FileOperation.MoveAsync(new[] { inner }, inner, Quiet, IntPtr.Zero, "", cb)).IsErrored);
             Assert.True(File.Exists(P("dst/d/g.txt")));
+            FileOperation.CopyToClipboard(new[] { P("dst") });
+            Assert.True(Wait(cb => FileOperation.PasteClipboardFiles(inner, Quiet, IntPtr.Zero, "", cb)).IsErrored);
+            Assert.False(SysDir.Exists(P("dst/d/dst")));
             string other = Path.Combine("/dev/shm", Path.GetFileName(root)); // another mount
             if (SysDir.Exists("/dev/shm"))
             {
