@@ -105,6 +105,12 @@ namespace Ralvovel.Tests
         {
             P.DoAction("echo", "global", "{0}-{1}", "$(ToLower:AB)", "c");
             Assert.Contains("ab-c", Output());
+            P.DoAction("echo", "global", "{0}-{1}", "a$()b", "c");
+            Assert.Contains("a$()b-c", Output());
+            IAsyncResult done = P.MainForm.BeginInvoke(new Action(() => ActionManager.DoAction("echo", "global", null, new ActionEventArgs("list {0}", "$(Dialog:list)"))));
+            P.WaitFor(() => System.Windows.Forms.Application.OpenForms.Cast<Form>().Any(form => form.Modal), "the list");
+            P.Invoke(() => System.Windows.Forms.Application.OpenForms.Cast<Form>().Single(form => form.Modal).DialogResult = DialogResult.Cancel);
+            P.MainForm.EndInvoke(done);
 
             string folder = P.NewFolder();
             P.DoAction("execute", "global", "touch", "\"made $(ToUpper:x).txt\"", folder);

@@ -56,7 +56,24 @@ namespace Ralvovel.Tests
             ProgramFixture.DoAction("execute-rename", "renamer");
             Assert.Equal(new[] { "img_001.txt", "img_002.jpg" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(name => name));
             Assert.Equal(new[] { "img_001.txt", "img_002.jpg" }, Items(form, item => item.SubItems[1].Text));
+
+            // A name taken after the preview: the failed file stays listed, the other one is renamed.
+            ProgramFixture.Invoke(() => ProgramFixture.FindControls<ComboBox>(form).Single().Text = "x<e>");
+            File.WriteAllText(folder + "x.txt", "");
+            IAsyncResult done = ProgramFixture.MainForm.BeginInvoke(new Action(() => form.ExecuteRename()));
+            ProgramFixture.WaitFor(() => System.Windows.Forms.Application.OpenForms.Cast<Form>().Any(f => f.Modal), "the warning");
+            ProgramFixture.Invoke(() => System.Windows.Forms.Application.OpenForms.Cast<Form>().Single(f => f.Modal).DialogResult = DialogResult.OK);
+            ProgramFixture.MainForm.EndInvoke(done);
+            Assert.Equal(new[] { "img_001.txt", "x.jpg" }, Items(form, item => item.SubItems[1].Text));
             ProgramFixture.Invoke(() => form.Close());
+
+            // Renamed twice, then undone: each step starts from where the file is now.
+            RenameInfo info = new RenameInfo(folder + "x.jpg") { NewName = "y.jpg" };
+            info.Rename();
+            info.NewName = "z.jpg";
+            Assert.False(info.Rename().IsErrored);
+            Assert.True(info.Undo());
+            Assert.Equal(new[] { "img_001.txt", "x.txt", "y.jpg" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(name => name));
         }
 
         [Theory]

@@ -37,7 +37,7 @@ namespace Ralvovel {
         }
 
         // <root><item name="my-action" namespace="global">!action args</item></root>;
-        // namespace defaults to global, the leading '!' is optional.
+        // a missing or unknown namespace is global, the leading '!' is optional.
         private static void LoadUserActions() {
             string file = StringEx.JoinPath(Resource.Path.RalvovelAppDataDirectory, Resource.Path.UserAction);
             if (!File.Exists(file)) {
@@ -47,8 +47,8 @@ namespace Ralvovel {
             doc.Load(file);
             foreach (XmlElement item in doc.DocumentElement.GetElementsByTagName("item")) {
                 string line = item.InnerText.Trim().TrimStart('!');
-                string space = item.GetAttribute("namespace");
-                Namespace[space == "" ? ActionNamespaceDictionary.KeyOfGlobal : space][item.GetAttribute("name")] =
+                ActionItemDictionary actions;
+                (Namespace.TryGetValue(item.GetAttribute("namespace"), out actions) ? actions : Global)[item.GetAttribute("name")] =
                     new ActionItem(delegate { DoAction(line); }) { IsUserAction = true, Arguments = new ActionEventArgs(line) };
             }
         }

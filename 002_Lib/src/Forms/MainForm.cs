@@ -250,7 +250,7 @@ namespace Ralvovel.Forms {
                 }
             }
 
-            return false;
+            return base.ProcessCmdKey(ref msg, keyData);
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e) {
@@ -260,9 +260,6 @@ namespace Ralvovel.Forms {
                     Hide();
                     return;
                 }
-                else {
-                    HideNotifyIcon();
-                }
             }
             if (ApplicationConfig.General.AskWhenClose) {
                 if (MessageBox.Show(Resource.Language.Get("ExitAnyway"), Application.Name, MessageBoxButtons.YesNo) == DialogResult.No) {
@@ -270,6 +267,7 @@ namespace Ralvovel.Forms {
                     return;
                 }
             }
+            HideNotifyIcon();
 
             Activated -= new EventHandler(ActivatedEventListener);
 
@@ -746,7 +744,7 @@ namespace Ralvovel.Forms {
                 if (window == null) {
                     return;
                 }
-                Ralvovel.Utilities.StringEx.ExpandEnvironmentStrings(window);
+                window = Ralvovel.Utilities.StringEx.ExpandEnvironmentStrings(window);
                 switch (window.ToLower()) {
                     case "normal":
                         showWindow = ShowWindowCommand.NORMAL;
@@ -1256,6 +1254,7 @@ namespace Ralvovel.Forms {
                 if (result == DialogResult.OK) {
                     new RenameForm(Application.MainForm, dialog.FileNames);
                 }
+                dialog.Dispose();
             }
         }
 

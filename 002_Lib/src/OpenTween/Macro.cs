@@ -413,6 +413,8 @@ namespace Ralvovel
             {
                 string result;
 
+                if (info == null) return "";
+
                 switch (Scale)
                 {
                     case FileSizeScale.Byte:
@@ -485,6 +487,8 @@ namespace Ralvovel
 
             public override string GetString(FileInfo info, int index)
             {
+                if (info == null) return "";
+
                 switch (Type)
                 {
                     case DateType.LastWriteTime:

@@ -47,6 +47,7 @@ namespace Ralvovel
             this.Renamed = !result.IsAborted && !result.IsErrored;
             
             if (Renamed) this.nameHistory.Push(System.IO.Path.GetFileName(this.Path));
+            if (Renamed) this.Path = StringEx.CombinePath(Directory, NewName);
             
             return result;
         }
@@ -56,7 +57,7 @@ namespace Ralvovel
             if (this.nameHistory.Count > 0)
             {
                 string oldName = this.nameHistory.Peek();
-                var result = FileOperation.Rename(this.Path, oldName);
+                var result = FileOperation.Rename(this.Path, StringEx.CombinePath(Directory, oldName));
 
                 if (result.IsErrored || result.IsAborted)
                 {
@@ -65,6 +66,7 @@ namespace Ralvovel
                 else
                 {
                     this.nameHistory.Pop();
+                    this.Path = StringEx.CombinePath(Directory, oldName);
                     return true;
                 }
             }

@@ -142,10 +142,9 @@ namespace Ralvovel
                         }
                         break;
                 }
-
-                if (i == source.Length - 1)
-                    result.Add(source.Substring(startIndex));
             }
+
+            result.Add(source.Substring(startIndex));
 
             return result.ToArray();
         }
@@ -372,7 +371,7 @@ namespace Ralvovel
                     // リストボックスからの選択
                     case "list":
                         ListViewContents contents = new ListViewContents();
-                        string[] itemStrings = null;
+                        string[] itemStrings = new string[0];
                         string title = "List";
                         string message = "Choose item from list.";
                         bool multiSelect = false;

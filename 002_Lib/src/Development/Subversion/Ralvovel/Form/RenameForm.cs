@@ -421,8 +421,9 @@ namespace Ralvovel.Forms {
             j = 0;
             RenameInfo info2;
             foreach (RenameInfo info1 in infos) {
-                info2 = new RenameInfo(StringEx.CombinePath(info1.Directory, info1.NewName));
+                info2 = new RenameInfo(info1.Path);
                 if (!info1.Renamed) {
+                    info2.NewName = info1.NewName;
                     info2.Errors = RenameErrors.IOError;
                 }
                 infos2[j] = info2;
@@ -467,6 +468,7 @@ namespace Ralvovel.Forms {
                     form.AddFiles(dialog.FileNames);
                 }
             }
+            dialog.Dispose();
         }
 
         private static void ShowMacros(object sender, ActionEventArgs e) {
