@@ -940,10 +940,10 @@ namespace Ralvovel.Forms
 		private static void RefreshBoth( object sender, ActionEventArgs e )
 		{
 			Filer fiAct = Application.MainForm.ActiveFiler;
-			Filer fiUnAcr = Application.MainForm.InactiveFiler;
-			if( fiAct != null && fiUnAcr != null ) {
+			Filer fiUnAct = Application.MainForm.InactiveFiler;
+			if( fiAct != null && fiUnAct != null ) {
 				fiAct.RefreshList();
-				fiUnAcr.RefreshList();
+				fiUnAct.RefreshList();
 			}
 		}
 
@@ -1241,13 +1241,13 @@ namespace Ralvovel.Forms
 						break;
 					}
 					if( File.Exists( dir ) ) {
-						DialogResult tmpGantt = MessageBox.Show(
+						DialogResult answer = MessageBox.Show(
 							Application.MainForm.ActiveFilerForm,
 							Resource.Language.Get("CreateFileAlreadyExisted"),
 							Resource.Language.Get("CreateFileCaption"),
 							MessageBoxButtons.YesNo );
 
-						if( tmpGantt == DialogResult.No ) {
+						if( answer == DialogResult.No ) {
 							break;
 						}
 					}
@@ -1487,9 +1487,7 @@ namespace Ralvovel.Forms
 			int historyIndex = 0;
 			foreach( string item in directoryStack ) {
 				string path = item;
-				string itemText;
-				itemText = path;
-				history[historyIndex] = new ToolStripMenuItem(itemText, null, new EventHandler(delegate {
+				history[historyIndex] = new ToolStripMenuItem(path, null, new EventHandler(delegate {
 					if( Application.MainForm.ContainsFilerForm ) {
 						Filer fiAct = Application.MainForm.ActiveFiler;
 						if( fiAct != null ) {
@@ -1960,7 +1958,7 @@ namespace Ralvovel.Forms
 				}
 				else {
 					FileFilterCollection newFilters = FileFilterList.Show( fiAct );
-					if( (object)newFilters != null ) {
+					if( newFilters != null ) {
 						fiAct.FileFilters.Clear();
 						fiAct.FileFilters.AddRange( newFilters );
 						fiAct.RefreshList();
@@ -2117,7 +2115,7 @@ namespace Ralvovel.Forms
 				}
 				else {
 					FileFilterCollection newFilters = FileFilterList.Show( fiAct );
-					if( (object)newFilters != null ) {
+					if( newFilters != null ) {
 						fiAct.SelectByFileFilter( newFilters, LogicalOperation.OrOperator, true );
 					}
 				}

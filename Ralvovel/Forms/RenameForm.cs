@@ -446,7 +446,7 @@ namespace Ralvovel.Forms {
         }
 
         private static void ExecuteRename(object sender, ActionEventArgs e) {
-            RenameForm form = ((MainForm)Application.MainForm).ActiveRenameForm;
+            RenameForm form = Application.MainForm.ActiveRenameForm;
             if (form != null) {
                 form.ExecuteRename();
             }
@@ -460,9 +460,9 @@ namespace Ralvovel.Forms {
 
             DialogResult result = dialog.ShowDialog(Application.MainForm);
             if (result == DialogResult.OK) {
-                RenameForm form = ((MainForm)Application.MainForm).ActiveRenameForm;
+                RenameForm form = Application.MainForm.ActiveRenameForm;
                 if (form == null) {
-                    form = new RenameForm((MainForm)Application.MainForm, dialog.FileNames);
+                    form = new RenameForm(Application.MainForm, dialog.FileNames);
                 }
                 else {
                     form.AddFiles(dialog.FileNames);
@@ -472,7 +472,7 @@ namespace Ralvovel.Forms {
         }
 
         private static void ShowMacros(object sender, ActionEventArgs e) {
-            RenameForm form = ((MainForm)Application.MainForm).ActiveRenameForm;
+            RenameForm form = Application.MainForm.ActiveRenameForm;
 
             ListViewContents contents = new ListViewContents();
             contents.Columns.Add(new ColumnHeader() { Name = "Name", Text = "Name", Width = 240 });
@@ -489,35 +489,35 @@ namespace Ralvovel.Forms {
         }
 
         private static void MoveUpItem(object sender, ActionEventArgs e) {
-            RenameForm form = ((MainForm)Application.MainForm).ActiveRenameForm;
+            RenameForm form = Application.MainForm.ActiveRenameForm;
             if (form != null) {
                 form.MoveUpItem();
             }
         }
 
         private static void MoveDownItem(object sender, ActionEventArgs e) {
-            RenameForm form = ((MainForm)Application.MainForm).ActiveRenameForm;
+            RenameForm form = Application.MainForm.ActiveRenameForm;
             if (form != null) {
                 form.MoveDownItem();
             }
         }
 
         private static void RemoveItem(object sender, ActionEventArgs e) {
-            RenameForm form = ((MainForm)Application.MainForm).ActiveRenameForm;
+            RenameForm form = Application.MainForm.ActiveRenameForm;
             if (form != null) {
                 form.RemoveItem();
             }
         }
 
         private static void EditItem(object sender, ActionEventArgs e) {
-            RenameForm form = ((MainForm)Application.MainForm).ActiveRenameForm;
+            RenameForm form = Application.MainForm.ActiveRenameForm;
             if (form != null) {
                 form.EditItem();
             }
         }
 
         private static void ClearList(object sender, ActionEventArgs e) {
-            RenameForm form = ((MainForm)Application.MainForm).ActiveRenameForm;
+            RenameForm form = Application.MainForm.ActiveRenameForm;
             if (form != null) {
                 form.ClearList();
             }
