@@ -13,7 +13,6 @@ using Ralvovel.IO;
 
 using Ralvovel.Utilities;
 using P = System.IO.Path;
-using PWin32 = Ralvovel.Utilities.Win32;
 using FileInfo = Ralvovel.IO.FileInfo;
 using Directory = Ralvovel.IO.Directory;
 
@@ -694,7 +693,7 @@ namespace Ralvovel.Controls
             if (!listWorker.CancellationPending) {
                 var infos = new List<FileInfo>();
                 foreach (FileInfo info in directory) {
-                    if (PWin32.PathMatchSpec(info.Name, (this.fileMask))) {
+                    if (Win32.PathMatchSpec(info.Name, (this.fileMask))) {
                         if ((fileFilters.Count == 0 || fileFilters.IsMatch(info, fileFilterMode))) {
                             infos.Add(info);
                         }
@@ -891,9 +890,9 @@ namespace Ralvovel.Controls
                         }
                         break;
                     case Column.OwnerName:
-                        string sid = info.OwnerName;
-                        if (sid != null) {
-                            subItems[i] = sid.Substring(Math.Max(0, sid.LastIndexOf("\\") + 1));
+                        string ownerName = info.OwnerName;
+                        if (ownerName != null) {
+                            subItems[i] = ownerName.Substring(Math.Max(0, ownerName.LastIndexOf("\\") + 1));
                         }
                         else {
                             subItems[i] = "";
@@ -980,12 +979,12 @@ namespace Ralvovel.Controls
                     item.Group = AddGroup(ext2, ext2);
                     break;
                 case FileGrouping.CreationTime:
-                    string x = info.CreationTime.Year + "/" + info.CreationTime.Month;
-                    item.Group = AddGroup(x, x);
+                    string createdMonth = info.CreationTime.Year + "/" + info.CreationTime.Month;
+                    item.Group = AddGroup(createdMonth, createdMonth);
                     break;
                 case FileGrouping.ModifiedTime:
-                    string y = info.LastWriteTime.Year + "/" + info.LastWriteTime.Month;
-                    item.Group = AddGroup(y, y);
+                    string modifiedMonth = info.LastWriteTime.Year + "/" + info.LastWriteTime.Month;
+                    item.Group = AddGroup(modifiedMonth, modifiedMonth);
                     break;
                 case FileGrouping.RecentFiles:
                     DateTime lastUpdate = info.LastWriteTime > info.CreationTime ?
@@ -993,17 +992,17 @@ namespace Ralvovel.Controls
                     DateTime today = DateTime.Now;
                     DateTime yesterday = today - new TimeSpan(1, 0, 0, 0);
                     var timeDifference = today - lastUpdate;
-                    string column;
+                    string key2;
                     string header2;
                     if (lastUpdate.Year == today.Year && lastUpdate.Month == today.Month &&
                         lastUpdate.Day == today.Day) {
-                        column = "0";
+                        key2 = "0";
                         header2 = "Today";
                     }
                     else if (lastUpdate.Year == yesterday.Year &&
                              lastUpdate.Month == yesterday.Month &&
                              lastUpdate.Day == yesterday.Day) {
-                        column = "1";
+                        key2 = "1";
                         header2 = "Yesterday";
                     }
                     else {
@@ -1013,26 +1012,26 @@ namespace Ralvovel.Controls
 
                         if (weeksAgo == 0) {
                             // 週単位でないなら日単位
-                            column = timeDifference.Days.ToString();
+                            key2 = timeDifference.Days.ToString();
                             header2 = timeDifference.Days + " days ago";
                         }
                         else if (monthsAgo == 0) {
                             // 月単位でないなら週単位
-                            column = (weeksAgo * 7).ToString();
+                            key2 = (weeksAgo * 7).ToString();
                             header2 = weeksAgo + " weeks ago";
                         }
                         else if (yearsAgo == 0) {
                             // 年単位でないなら月単位
-                            column = (monthsAgo * 30).ToString();
+                            key2 = (monthsAgo * 30).ToString();
                             header2 = (timeDifference.Days / 30) + " months ago";
                         }
                         else {
                             // 無限年単位
-                            column = (yearsAgo * 365).ToString();
+                            key2 = (yearsAgo * 365).ToString();
                             header2 = (timeDifference.Days / 365) + " years ago";
                         }
                     }
-                    item.Group = AddGroup(column, header2);
+                    item.Group = AddGroup(key2, header2);
                     break;
             }
             return item;
@@ -1299,9 +1298,8 @@ namespace Ralvovel.Controls
                 }
             }
             else {
-                ImageList @null = null;
                 LargeImageList = null;
-                SmallImageList = @null;
+                SmallImageList = null;
             }
         }
 
@@ -1335,9 +1333,9 @@ namespace Ralvovel.Controls
         private void AddIconToImageListFromExtensionIconCache(FileInfo info)
         {
             if (!info.IsDirectory) {
-                var path = P.GetExtension(info.Name);
-                if (!string.IsNullOrEmpty(path)) {
-                    AddIconToImageListFromExtensionIconCache(":" + path);
+                var ext = P.GetExtension(info.Name);
+                if (!string.IsNullOrEmpty(ext)) {
+                    AddIconToImageListFromExtensionIconCache(":" + ext);
                 }
             }
         }
@@ -1484,12 +1482,12 @@ namespace Ralvovel.Controls
                     queueItem.Key = key;
                     items.Add(queueItem);
 
-                    int nowTickCOunt = Environment.TickCount;
-                    if (nowTickCOunt >= lastTickCount &&
-                        nowTickCOunt - lastTickCount <= 320) {
+                    int nowTickCount = Environment.TickCount;
+                    if (nowTickCount >= lastTickCount &&
+                        nowTickCount - lastTickCount <= 320) {
                         continue;
                     }
-                    lastTickCount = nowTickCOunt;
+                    lastTickCount = nowTickCount;
                     iconWorkerSender.ReportProgress(
                         Math.Min(100 * currentCount / iconCountToGet, 100), items
                     );
@@ -1626,8 +1624,8 @@ namespace Ralvovel.Controls
         protected override void OnItemDrag(ItemDragEventArgs e)
         {
             var dragData = new DataObject(DataFormats.FileDrop, SelectedFiles);
-            DragDropEffects ok = DragDropEffects.Copy | DragDropEffects.Move | DragDropEffects.Link;
-            DoDragDrop(dragData, ok);
+            DragDropEffects allowedEffects = DragDropEffects.Copy | DragDropEffects.Move | DragDropEffects.Link;
+            DoDragDrop(dragData, allowedEffects);
             base.OnItemDrag(e);
         }
 
@@ -2402,7 +2400,7 @@ namespace Ralvovel.Controls
             base.Dispose(disposing);
         }
 
-        public new Drawing.Point FocusedItemPosition
+        public Drawing.Point FocusedItemPosition
         {
             get
             {
@@ -2609,9 +2607,9 @@ namespace Ralvovel.Controls
                         }
                         else {
                             // もしかすると、Nullかも・・・
-                            ListViewItem.ListViewSubItem h = item.SubItems[SizeColumnName];
-                            if (h != null) {
-                                h.Text = StringEx.GetFileSizeString(info.Length, ApplicationConfig.FilerOption.FileSizeScale, ApplicationConfig.FilerOption.ByteScalePrefix);
+                            ListViewItem.ListViewSubItem sizeSubItem = item.SubItems[SizeColumnName];
+                            if (sizeSubItem != null) {
+                                sizeSubItem.Text = StringEx.GetFileSizeString(info.Length, ApplicationConfig.FilerOption.FileSizeScale, ApplicationConfig.FilerOption.ByteScalePrefix);
                             }
                         }
                     }, delegate (object o, RunWorkerCompletedEventArgs e) {
