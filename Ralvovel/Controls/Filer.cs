@@ -235,7 +235,7 @@ namespace Ralvovel.Controls
 			folderView.FileChanged += new DirectoryFileEventHandler (FolderViewFileChangedEventListener);
 			folderView.FileCreated += new DirectoryFileEventHandler (FolderViewFileCreatedEventListener);
 			folderView.FileDeleted += new FileSystemEventHandler (FolderViewFileDeletedEventListener);
-			folderView.FileRenamed += new DirectoryFileRenamedEventHandler (FolderViewFileRemovedEventListener);
+			folderView.FileRenamed += new DirectoryFileRenamedEventHandler (FolderViewFileRenamedEventListener);
 			folderView.DoubleClick += new EventHandler (FolderViewDoubleClickEventListener);
 			folderView.ColumnWidthChanging +=
 				new ColumnWidthChangingEventHandler (FolderViewColumnWidthChangingEventListener);
@@ -275,7 +275,7 @@ namespace Ralvovel.Controls
 			RequireRefreshStatusBar ();
 		}
 
-		private void FolderViewFileCreatedEventListener (object sedner, FileSystemEventArgs e)
+		private void FolderViewFileCreatedEventListener (object sender, FileSystemEventArgs e)
 		{
 			if (showAutoRefreshMessage)
 				autoRefreshMessageQueueServer.Enqueue (
@@ -293,7 +293,7 @@ namespace Ralvovel.Controls
 			RequireRefreshStatusBar ();
 		}
 
-		private void FolderViewFileRemovedEventListener (object sender, RenamedEventArgs e)
+		private void FolderViewFileRenamedEventListener (object sender, RenamedEventArgs e)
 		{
 			if (showAutoRefreshMessage)
 				autoRefreshMessageQueueServer.Enqueue (

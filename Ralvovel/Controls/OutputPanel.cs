@@ -13,7 +13,7 @@ namespace Ralvovel.Controls
 	{
 		int limitLines = 1024;
 		ListBoxColorPrinter colorPrinter;
-		bool trimWriteLine;
+		bool trimWhiteLine;
 		
 		public OutputPanel()
 		{
@@ -265,7 +265,7 @@ namespace Ralvovel.Controls
 			TopIndex = Items.Count-1;
 		}
 		
-		public bool TrimWhiteLine { get { return trimWriteLine; } set { trimWriteLine = value; } }
+		public bool TrimWhiteLine { get { return trimWhiteLine; } set { trimWhiteLine = value; } }
 		public int LimitLines
 		{
 			get { return limitLines; }

@@ -109,7 +109,7 @@ namespace Ralvovel.Controls
 				if (owner != null) {
 					int count = 0;
 					foreach (ToolStripButton i in owner.Items) {
-						if ((object)i == (object)this)
+						if (i == this)
 							return count;
 						count++;
 					}

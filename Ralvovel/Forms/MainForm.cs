@@ -68,7 +68,7 @@ namespace Ralvovel.Forms {
 
             IsShowNotifyIcon = ApplicationConfig.General.UseNotifyIcon;
 
-            Font = Font = SystemFonts.MessageBoxFont;
+            Font = SystemFonts.MessageBoxFont;
             Name = ToolStripSettingsKey;
             Text = Application.Name;
             StartPosition = FormStartPosition.Manual;
