@@ -301,7 +301,7 @@ namespace Ralvovel
 					var config = child.Config;
 					if(config != null)
 					{
-						config.Actived = (object)(Application.MainForm.Visible ? Application.MainForm.ActiveMdiChild : Application.MainForm.LastActiveMdiChild) == (object)form;
+						config.Actived = (Application.MainForm.Visible ? Application.MainForm.ActiveMdiChild : Application.MainForm.LastActiveMdiChild) == form;
 						this.Add(config);
 					}
 				}
