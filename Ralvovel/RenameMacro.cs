@@ -166,12 +166,12 @@ namespace Ralvovel
                     {
                         NestableRenameMacroItem item = (NestableRenameMacroItem)Activator.CreateInstance(type);
 
-                        int infoParam = parameters.Length - 1;
-                        string[] innerParameter = new string[infoParam];
-                        Array.Copy(parameters, 0, innerParameter, 0, infoParam);
+                        int lastIndex = parameters.Length - 1;
+                        string[] innerParameter = new string[lastIndex];
+                        Array.Copy(parameters, 0, innerParameter, 0, lastIndex);
 
                         item.ReceiveParameter(innerParameter);
-                        item.Items.AddRange(Parse(parameters[infoParam]));
+                        item.Items.AddRange(Parse(parameters[lastIndex]));
                         result.Add(item);
                     }
                     else

@@ -110,7 +110,7 @@ namespace Ralvovel.Dialogs
             label.Left = 8;
 
             listView.Width = width - 8 * 2;
-            listView.Height = height - 8 * 4 - 24 * 1 - messagePreferredHeight;
+            listView.Height = height - 8 * 4 - btnHeight * 1 - messagePreferredHeight;
             listView.Top = listView.Left = 8 * 2 + messagePreferredHeight;
             listView.Left = 8;
             listView.View = Ralvovel.Controls.View.Details;
@@ -133,7 +133,7 @@ namespace Ralvovel.Dialogs
             acceptBtn.Text = Resource.Language.Get("OkeyButton");
             acceptBtn.Width = btnWidth;
             acceptBtn.Height = btnHeight;
-            acceptBtn.Top = height - 8 - 24;
+            acceptBtn.Top = height - 8 - btnHeight;
             acceptBtn.DialogResult = DialogResult.OK;
 
             if (buttons == MessageBoxButtons.OKCancel)

@@ -71,7 +71,6 @@ namespace Ralvovel.Dialogs
 
                 driveList.MouseDown += delegate(object sender, MouseEventArgs e)
                 {
-                    ListViewEx lv = (ListViewEx)sender;
                     if (e.Button == MouseButtons.Right)
                     {
                         ListViewItem item = driveList.GetItemAt(e.X, e.Y);
