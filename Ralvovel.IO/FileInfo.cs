@@ -260,9 +260,9 @@ public class FileInfo : System.IComparable, System.IComparable<FileInfo>
 			};
 			worker.ProgressChanged += progressChanged;
 			worker.RunWorkerCompleted += completed;
-			worker.RunWorkerCompleted += (e, s) => {
-				((DirectoryListWorker)e).Dispose ();
-				if (e == worker) worker = null;
+			worker.RunWorkerCompleted += (sender, e) => {
+				((DirectoryListWorker)sender).Dispose ();
+				if (sender == worker) worker = null;
 			};
 			worker.Start ();
 		}
@@ -318,14 +318,14 @@ public class FileInfoComparer : System.Collections.Generic.IComparer<FileInfo>, 
 	public int Compare (FileInfo lhs, FileInfo rhs)
 	{
 		if (RaiseDirectory) {
-			var o = lhs.Attributes & System.IO.FileAttributes.Directory;
-			var x = rhs.Attributes & System.IO.FileAttributes.Directory;
+			var lhsDirectory = lhs.Attributes & System.IO.FileAttributes.Directory;
+			var rhsDirectory = rhs.Attributes & System.IO.FileAttributes.Directory;
 			
-			if (o != x) {
+			if (lhsDirectory != rhsDirectory) {
 				if (primaryOrder == Ralvovel.Utilities.Order.Ascending) {
-					return (o == System.IO.FileAttributes.Directory) ? -1 : 1;
+					return (lhsDirectory == System.IO.FileAttributes.Directory) ? -1 : 1;
 				} else {
-					return (x == System.IO.FileAttributes.Directory) ? 1 : -1;
+					return (rhsDirectory == System.IO.FileAttributes.Directory) ? 1 : -1;
 				}
 			}
 		}
