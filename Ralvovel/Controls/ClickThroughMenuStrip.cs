@@ -24,7 +24,7 @@ namespace Ralvovel.Controls {
             base.WndProc(ref m);
 
             switch((WindowMessage)m.Msg) {
-                case WindowMessage.MousEactivate:       // WM_MOUSEACTIVATE 
+                case WindowMessage.MOUSEACTIVATE:       // WM_MOUSEACTIVATE 
 
                     // 不要なクリック情報を無視するために 
                     // WM_MOUSEACTIVATE をハンドリングする。 

@@ -4,7 +4,7 @@ namespace Ralvovel.Utilities
     public enum WindowMessage
     {
         SHOWWINDOW = 0x18,
-        MousEactivate = 0x21,
+        MOUSEACTIVATE = 0x21,
         KEYDOWN = 0x100,
         SYSKEYDOWN = 0x104,
         HOTKEY = 0x312,
